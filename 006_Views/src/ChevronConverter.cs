@@ -1,0 +1,20 @@
+using System;
+using System.Globalization;
+using System.Windows.Markup;
+using System.Windows;
+using Ixvanix.App.Views.Converters;
+
+public sealed class ChevronConverter : ValueConverterMarkupExtension<ChevronConverter> {
+    public ChevronConverter() { }
+
+    /// <summary>
+    /// Null or false picks ChevronRight; any other type than bool throws on the cast.
+    /// </summary>
+    public override object Convert(object e, Type @as, object by, CultureInfo @do) {
+        if (e != null && (bool)e) {
+            return Application.Current.FindResource("ChevronDown");
+        }
+
+        return Application.Current.FindResource("ChevronRight");
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Markup;
+using Ixvanix.App.Views.Converters;
+
+public sealed class PercentConverter : ValueConverterMarkupExtension<PercentConverter> {
+    public PercentConverter() { }
+
+    public override object Convert(object e, Type @as, object by, CultureInfo @do) {
+        // UnsetValue appears while a binding has no value yet; both cases show "--".
+        if (e == null || e == DependencyProperty.UnsetValue)
+            return "--";
+
+        // A boxed value unboxes only to its exact type, so a boxed double fails the decimal cast
+        // and falls to the double branch; e.g. 12.345 gives "12.35%" under the converter's
+        // culture-free formatting of the current thread.
+        try {
+            var d = (decimal)e;
+            return d.ToString("0.00") + "%";
+        } catch {
+            return ((double)e).ToString("0.00") + "%";
+        }
+    }
+}

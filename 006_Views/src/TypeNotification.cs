@@ -1,0 +1,13 @@
+using System;
+using MediatR;
+
+/// <summary>
+/// Notification carrying one Type, null until SetTargetType is called.
+/// </summary>
+internal sealed class TypeNotification : INotification {
+    private Type targetType;
+
+    public TypeNotification() { }
+    public Type GetTargetType() => targetType;
+    public void SetTargetType(Type e) { targetType = e; }
+}
