@@ -1,0 +1,7 @@
+namespace Ixvanix.Models.Constants
+{
+    public static partial class RegistrationKey
+    {
+        public const string ApplicationPath = @"Software\Belrator";
+    }
+}
