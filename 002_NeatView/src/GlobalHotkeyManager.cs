@@ -159,6 +159,8 @@ internal class GlobalHotkeyManager : IDisposable
 
         // Parse key (last part)
         string keyString = parts[parts.Length - 1].Trim();
+        // A digit is the number-row key ("5" is Key.D5), not the Key value 5.
+        if (int.TryParse(keyString, out _)) keyString = "D" + keyString;
         // Key enum names are tried first, so "PageUp" matches directly; the aliases below only
         // cover other spellings.
         if (Enum.TryParse(keyString, true, out key))

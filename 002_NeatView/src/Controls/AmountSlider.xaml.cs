@@ -15,7 +15,7 @@ namespace NeatView.Controls
     readonly List<Button> _buttons;
 
     public static readonly DependencyProperty ValueProperty =
-        DependencyProperty.Register("Value", typeof(double), typeof(AmountSlider), new PropertyMetadata(0.0, OnValuePropertyChanged));
+        DependencyProperty.Register("Value", typeof(decimal), typeof(AmountSlider), new PropertyMetadata(0m, OnValuePropertyChanged));
 
     public decimal Value
     {
@@ -25,7 +25,7 @@ namespace NeatView.Controls
 
     static void OnValuePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-      (d as AmountSlider).Slider.Value = (double)e.NewValue;
+      (d as AmountSlider).Slider.Value = (double)(decimal)e.NewValue;
     }
 
     /// <summary>

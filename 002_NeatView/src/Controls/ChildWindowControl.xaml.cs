@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using NeatView.Misc;
-using NeatView.Properties;
 using NeatView.ViewModels;
 
 namespace NeatView.Controls

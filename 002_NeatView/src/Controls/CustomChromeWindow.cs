@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using Control = System.Windows.Controls.Control;
+using Rect = NeatView.Controls.Native.Rect;
 
 namespace NeatView.Controls;
 

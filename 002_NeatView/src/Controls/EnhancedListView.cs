@@ -10,15 +10,15 @@ using MenuItem = NeatView.Misc.MenuItem;
 
 namespace NeatView.Controls;
 
-public class EnhancedListView : ListView
+public class GridListView : ListView
 {
 	// Using a DependencyProperty as the backing store for SelectionChangedCommand.  This enables animation, styling, binding, etc...
-	public static readonly DependencyProperty SelectionChangedCommandProperty = DependencyProperty.Register("SelectionChangedCommand", typeof(ICommand), typeof(EnhancedListView), new PropertyMetadata(null));
-	public static readonly DependencyProperty ItemDoubleClickCommandProperty = DependencyProperty.Register("ItemDoubleClickCommand", typeof(ICommand), typeof(EnhancedListView), new PropertyMetadata(null));
-	public static readonly DependencyProperty ItemWheelClickCommandProperty = DependencyProperty.Register("ItemWheelClickCommand", typeof(ICommand), typeof(EnhancedListView), new PropertyMetadata(null));
-    public static readonly DependencyProperty PreventItemContextMenuProperty = DependencyProperty.Register("PreventItemContextMenu", typeof(bool), typeof(EnhancedListView), new PropertyMetadata(false));
-    public static readonly DependencyProperty PreventContextMenuProperty = DependencyProperty.Register("PreventContextMenu", typeof(bool), typeof(EnhancedListView), new PropertyMetadata(false));
-    public static readonly DependencyProperty ClearSelectionOnClickProperty = DependencyProperty.Register("ClearSelectionOnClick", typeof(bool), typeof(EnhancedListView), new PropertyMetadata(false));
+	public static readonly DependencyProperty SelectionChangedCommandProperty = DependencyProperty.Register("SelectionChangedCommand", typeof(ICommand), typeof(GridListView), new PropertyMetadata(null));
+	public static readonly DependencyProperty ItemDoubleClickCommandProperty = DependencyProperty.Register("ItemDoubleClickCommand", typeof(ICommand), typeof(GridListView), new PropertyMetadata(null));
+	public static readonly DependencyProperty ItemWheelClickCommandProperty = DependencyProperty.Register("ItemWheelClickCommand", typeof(ICommand), typeof(GridListView), new PropertyMetadata(null));
+    public static readonly DependencyProperty PreventItemContextMenuProperty = DependencyProperty.Register("PreventItemContextMenu", typeof(bool), typeof(GridListView), new PropertyMetadata(false));
+    public static readonly DependencyProperty PreventContextMenuProperty = DependencyProperty.Register("PreventContextMenu", typeof(bool), typeof(GridListView), new PropertyMetadata(false));
+    public static readonly DependencyProperty ClearSelectionOnClickProperty = DependencyProperty.Register("ClearSelectionOnClick", typeof(bool), typeof(GridListView), new PropertyMetadata(false));
 
     /// <summary>
     /// Gets or sets whether the context menu for the selected items
@@ -50,7 +50,12 @@ public class EnhancedListView : ListView
 	    set => SetValue(ClearSelectionOnClickProperty, value);
     }
 
-	public EnhancedListView()
+	static GridListView()
+	{
+		DefaultStyleKeyProperty.OverrideMetadata(typeof(GridListView), new FrameworkPropertyMetadata(typeof(GridListView)));
+	}
+
+	public GridListView()
 	{
 		AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(this.GridViewColumnHeaderClickedHandler));
 

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Rect = NeatView.Controls.Native.Rect;
 
 namespace NeatView.Controls;
 

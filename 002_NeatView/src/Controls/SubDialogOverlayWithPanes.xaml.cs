@@ -32,7 +32,7 @@ namespace NeatView.Controls
                 RightOverlayColumn.Width = new GridLength(initialWidth.Value, GridUnitType.Pixel);
             }
 
-            await RightOverlay.ShowDialog(information, blocksUI: true, shadowMargin: new Thickness(0));
+            await RightOverlay.ShowDialog(information, true, contentMargin: new Thickness(0));
 
             // Runs after the dialog closes, so the next call starts from the defaults and not from
             // the previous dialog's limits.
@@ -57,7 +57,7 @@ namespace NeatView.Controls
                 LeftOverlayColumn.Width = new GridLength(initialWidth.Value, GridUnitType.Pixel);
             }
 
-            await LeftOverlay.ShowDialog(information, blocksUI: true, shadowMargin: new Thickness(0));
+            await LeftOverlay.ShowDialog(information, true, contentMargin: new Thickness(0));
 
             LeftSplitter.Visibility = Visibility.Collapsed;
             LeftOverlayColumn.Width = new GridLength(0, GridUnitType.Auto);

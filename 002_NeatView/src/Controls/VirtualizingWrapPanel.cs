@@ -187,12 +187,12 @@ namespace NeatView.Controls
 
 		public void LineLeft()
 		{
-			SetHorizontalOffset(HorizontalOffset + 16.0);
+			SetHorizontalOffset(HorizontalOffset - 16.0);
 		}
 
 		public void LineRight()
 		{
-			SetHorizontalOffset(HorizontalOffset - 16.0);
+			SetHorizontalOffset(HorizontalOffset + 16.0);
 		}
 
 		public void PageUp()
@@ -207,12 +207,12 @@ namespace NeatView.Controls
 
 		public void PageLeft()
 		{
-			SetHorizontalOffset(HorizontalOffset + ItemWidth);
+			SetHorizontalOffset(HorizontalOffset - ItemWidth);
 		}
 
 		public void PageRight()
 		{
-			SetHorizontalOffset(HorizontalOffset - ItemWidth);
+			SetHorizontalOffset(HorizontalOffset + ItemWidth);
 		}
 
 		public void MouseWheelUp()

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Command;
 using NeatView.Controls;
 using NeatView.Enum;
-using NeatView.Icons;
 using NeatView.Misc;
 using NeatView.ViewModels;
 using System;

@@ -68,7 +68,7 @@ namespace NeatView.Misc
                     // setter would clear the key again.
                     _customForeground = null; // will clear any CustomForeground
                     OnPropertyChanged(nameof(EffectiveForeground));
-                    OnPropertyChanged(nameof(HasCustomBackground));
+                    OnPropertyChanged(nameof(CustomForeground));
                     OnPropertyChanged(nameof(HasCustomForeground));
                 }
             }

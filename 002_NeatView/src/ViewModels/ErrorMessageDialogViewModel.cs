@@ -60,7 +60,7 @@ namespace NeatView.ViewModels
         IsBusy = true;
         IsError = false;
 
-        await ErrorMessageService.SendLatestLog(_source);
+        await ErrorMessageService.SendLatestLog(_source + ": " + Message);
         // The confirmation is shown in this dialog's own overlay before it closes.
         await Dialog.SubDialogOverlay.ShowDialog(DialogsUtil.Information(NeatLoc.Get("NeatView.ErrorDialog.ReportSent")));
         CloseDialog();

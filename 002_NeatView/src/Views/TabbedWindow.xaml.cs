@@ -1,8 +1,6 @@
 using NeatView.Controls;
 using NeatView.Controls.TabsControl;
-using NeatView.Services;
 using NeatView.ViewModels;
-using NeatView.Views.Settings;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shell;

@@ -374,7 +374,7 @@ namespace NeatView.Controls.TabsControl
                 return;
             }
 
-            var firstTab = Items[fromIndex];
+            var firstTab = Items[toIndex];
             
 
             for (int i = 0; i < Items.Count; i++)

@@ -7,7 +7,7 @@ namespace NeatView.Controls.TabsControl
    /// Ein TabItemControl mit einem <see cref="SubDialogOverlayWithPanes"/>, in dem ein temporärer SubDialog
    /// platziert werden kann.
    /// </summary>
-   public partial class TabItemContentControl : UserControl
+   public partial class TabItemContentControl : UserControl, Misc.ITabOverlay
    {
       /// <summary>
       /// The content is just the overlay declared in the XAML, which hosts temporary sub-dialogs.
@@ -16,5 +16,7 @@ namespace NeatView.Controls.TabsControl
       {
          this.InitializeComponent();
       }
+
+      public SubDialogOverlay Overlay => this.DialogOverlay.MainOverlay;
    }
 }

@@ -1,0 +1,10 @@
+namespace NeatView.Extent
+{
+    public enum ShortcutDisplayFormat
+    {
+        Standard,
+        Compact,
+        Spaced,
+        Symbolic
+    }
+}
