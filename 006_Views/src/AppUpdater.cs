@@ -109,7 +109,7 @@ public sealed class AppUpdater: IUpdateService
 
     private string GetUpdateUrl()
     {
-        var url = "https://app.example/updates";
+        var url = AppServer.Url("https://app.example/updates");
         
         // 32-bit processes read from the x86 subfolder.
         if (!Environment.Is64BitProcess)

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Markup;
 using System.Windows;
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 
 public sealed class ChevronConverter : ValueConverterMarkupExtension<ChevronConverter> {
     public ChevronConverter() { }

@@ -1,6 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 using Autofac;
 using Microsoft.Extensions.Configuration;
 

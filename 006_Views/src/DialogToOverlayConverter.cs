@@ -1,4 +1,4 @@
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 using NeatView.Controls;
 using NeatView.ViewModels;
 using System;

@@ -291,18 +291,17 @@ internal sealed class ImportNotesViewModel : DialogViewModel<ImportNotesDialog>
         {
             switch (errorType.Value)
             {
-                // A wrong password and a file of a newer format version both show the
-                // incorrect-password message.
-                case BelratorFileError.InvalidPassword:
-                case BelratorFileError.IsNewVersion:
+                // A wrong or missing password shows the incorrect-password message.
+                case BelratorFileError.WrongPassword:
+                case BelratorFileError.PasswordRequired:
                     return Loc.Get("Dialogs.ImportNotes.Error.IncorrectPassword");
-                case BelratorFileError.IsNotExport:
+                case BelratorFileError.NotABelratorFile:
                     return Loc.Get("Dialogs.ImportNotes.Error.NotABelratorFile");
-                case BelratorFileError.IsDamaged:
+                case BelratorFileError.Damaged:
                     return Loc.Get("Dialogs.ImportNotes.Error.Damaged");
-                case BelratorFileError.IsNewApplication:
+                case BelratorFileError.NewerVersion:
                     return Loc.Get("Dialogs.ImportNotes.Error.NewerVersion");
-                case BelratorFileError.IsTooLarge:
+                case BelratorFileError.TooLarge:
                     return Loc.Get("Dialogs.ImportNotes.Error.TooLarge");
             }
         }

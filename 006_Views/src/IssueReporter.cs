@@ -49,7 +49,7 @@ public sealed class IssueReporter: IMessageSender
             }
         }
 
-        var httpClient = new HttpClient("https://app.example/service/reportIssue", "POST", MiscHelpers.ToJson(request), "application/json");
+        var httpClient = new HttpClient(AppServer.Url("https://app.example/service/reportIssue"), "POST", MiscHelpers.ToJson(request), "application/json");
 
         await httpClient.GetResponseAsync(true);
     }

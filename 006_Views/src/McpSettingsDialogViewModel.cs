@@ -597,7 +597,7 @@ internal sealed class ImportPasswordDialogViewModel : DialogViewModel<ImportPass
             PreventClose = false;
             CloseDialog(true);
         }
-        catch (BelratorFileException e) when (e.Error == BelratorFileError.IncorrectPassword)
+        catch (BelratorFileException e) when (e.Error == BelratorFileError.WrongPassword)
         {
             _uiMessages.Add(UiMessage.AsError(Loc.Get("Dialogs.ImportPassword.Error.IncorrectPassword")));
         }

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Markup;
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 
 public sealed class PercentConverter : ValueConverterMarkupExtension<PercentConverter> {
     public PercentConverter() { }

@@ -2,9 +2,9 @@ using Ixvanix.Models.Attributes;
 using Ixvanix.Requests.Models;
 
 /// <summary>
-/// Startup request; 50 is the priority used to order it among other initialization requests.
+/// Startup request; 51 orders it right after InitializeSettingsRequest (50), which sets up the databases.
 /// </summary>
-[OrderPriority(50)]
+[OrderPriority(51)]
 public sealed class ServiceInitializationRequest : IInitializeServiceRequest
 {
 }

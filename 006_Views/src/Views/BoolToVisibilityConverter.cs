@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows;
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 
 namespace Views
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Media.Imaging;
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 using Ixvanix.Common.Localization;
 
 namespace Views

@@ -1,4 +1,4 @@
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 using System;
 using System.Windows;
 using System.Windows.Markup;

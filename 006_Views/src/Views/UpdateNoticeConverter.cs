@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Ixvanix.App.Views.Converters;
+using NeatView.Converters;
 using Ixvanix.Common.Localization;
 using System.Windows.Data;
 

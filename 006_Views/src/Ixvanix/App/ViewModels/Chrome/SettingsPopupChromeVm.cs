@@ -153,7 +153,7 @@ namespace Ixvanix.App.ViewModels.Chrome
             var tr = new SettingsChangedTrigger();
             // The start page makes the settings view open on the MCP page instead of its default
             // page.
-            tr.SetStartPage(typeof(McpSettingsViewModel));
+            tr.SetModelType(typeof(McpSettingsViewModel));
             this.TriggerService.Push(tr);
             this.IsOpen = false;
         });

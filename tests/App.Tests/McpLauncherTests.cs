@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Mcp.Bridge;
+using NetVerge.HttpServer;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class McpLauncherTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "app-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly string _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly Host _host;
+
+    public McpLauncherTests()
+    {
+        // The launcher finds the data folder under LocalApplicationData, which Mono takes from XDG_DATA_HOME.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
+        _host = new Host(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelratorData"));
+        Assert.StartsWith(_root, _host.DataDir);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
+        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+    }
+
+    private static async Task<JObject[]> Run(params string[] messages)
+    {
+        var output = new StringWriter();
+        await McpLauncher.RunLauncherAsync(new StringReader(string.Join("\n", messages) + "\n"), output);
+        Assert.DoesNotContain("\r", output.ToString());
+        return output.ToString().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToArray();
+    }
+
+    private static JObject ToolResult(JObject answer) => JObject.Parse((string)answer["result"]["content"][0]["text"]);
+
+    [Theory]
+    [InlineData(true, "mcp-stdio")]
+    [InlineData(true, "--verbose", "--MCP-STDIO")]
+    [InlineData(false, "--mcp")]
+    [InlineData(false)]
+    public void RecognisesTheStdioSwitchInAnyCase(bool expected, params string[] args)
+    {
+        Assert.Equal(expected, McpLauncher.IsMcpStdioRequested(args));
+    }
+
+    [Fact]
+    public async Task WithoutTheAppItAnswersFromTheToolsCache()
+    {
+        new BridgeDiscovery(_host).WriteToolsCache(new Tools());
+
+        var answers = await Run(
+            "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2024-11-05\"}}",
+            "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}",
+            "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}",
+            "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_status\",\"arguments\":{}}}",
+            "{\"jsonrpc\":\"2.0\",\"id\":4,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_read_note\",\"arguments\":{\"id\":\"x\"}}}",
+            "{\"jsonrpc\":\"2.0\",\"id\":5,\"method\":\"ping\"}");
+
+        Assert.Equal(new[] { 1, 2, 3, 4, 5 }, answers.Select(a => (int)a["id"]));
+        Assert.Equal("2024-11-05", (string)answers[0]["result"]["protocolVersion"]);
+        Assert.Equal("belrator", (string)answers[0]["result"]["serverInfo"]["name"]);
+        Assert.Equal(new[] { "belrator_status", "belrator_read_note" }, answers[1]["result"]["tools"].Select(t => (string)t["name"]));
+        Assert.False((bool)ToolResult(answers[2])["running"]);
+        Assert.False((bool)answers[2]["result"]["isError"]);
+        Assert.Equal("NOT_RUNNING", (string)ToolResult(answers[3])["error"]);
+        Assert.True((bool)answers[3]["result"]["isError"]);
+        Assert.NotNull(answers[4]["result"]);
+    }
+
+    [Fact]
+    public async Task WithoutACacheToolsListIsEmpty()
+    {
+        var answers = await Run("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/list\"}", "not json");
+
+        Assert.Empty(answers[0]["result"]["tools"]);
+        Assert.Equal(-32700, (int)answers[1]["error"]["code"]);
+    }
+
+    [Fact]
+    public async Task ADiscoveryFileWhoseServerIsGoneFallsBackToOffline()
+    {
+        new BridgeDiscovery(_host).WriteDiscoveryFile(1, "http://localhost:1", "mcp", null);
+
+        var answers = await Run("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_status\"}}");
+
+        Assert.False((bool)ToolResult(answers[0])["running"]);
+    }
+
+    [Fact]
+    public async Task WithTheAppRunningItForwardsAndRereadsARotatedToken()
+    {
+        var discovery = new BridgeDiscovery(_host);
+        var controller = new RpcController(_host, discovery);
+        HttpServer.AddHandler(controller);
+        HttpServer.Start();
+        discovery.WriteDiscoveryFile(HttpServer.Port.Value, HttpServer.Url, controller.HttpRequestHandlerId, null);
+
+        var answers = await Run(
+            "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_status\"}}",
+            "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}",
+            "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_status\"}}");
+
+        // The first call rotates the token, so the second is refused once and then sent with the new one.
+        Assert.Equal(2, answers.Length);
+        Assert.True((bool)ToolResult(answers[0])["running"]);
+        Assert.Equal(1, (int)ToolResult(answers[0])["call"]);
+        Assert.Equal(2, (int)ToolResult(answers[1])["call"]);
+        Assert.Equal(1, controller.Refused);
+    }
+
+    private sealed class Host : IMcpHost
+    {
+        public Host(string dataDir) => DataDir = dataDir;
+        public string DataDir { get; }
+        public string AppVersion => "9.9.9";
+        public string ServerName => "belrator";
+        public bool Enabled => true;
+        public bool WriteEnabled => true;
+        public bool AutomationEnabled => false;
+        public void Log(string message, Exception ex = null) { }
+    }
+
+    private sealed class Tools : IMcpToolSet
+    {
+        private int _calls;
+
+        public JArray GetToolDefinitions() => new JArray(
+            new JObject { ["name"] = "belrator_status", ["inputSchema"] = new JObject { ["type"] = "object" } },
+            new JObject { ["name"] = "belrator_read_note", ["inputSchema"] = new JObject { ["type"] = "object" } });
+
+        public Task<JObject> CallToolAsync(string name, JToken arguments) =>
+            Task.FromResult(McpEnvelope.Ok(new JObject { ["running"] = true, ["call"] = ++_calls }));
+    }
+
+    // The app side as McpHttpController does it: token check, then McpRpc; each call rotates the token.
+    private sealed class RpcController : IHttpController
+    {
+        private readonly BridgeDiscovery _discovery;
+        private readonly McpRpc _rpc;
+
+        public RpcController(IMcpHost host, BridgeDiscovery discovery)
+        {
+            _discovery = discovery;
+            _rpc = new McpRpc(host, new Tools());
+        }
+
+        public int Refused { get; private set; }
+
+        public string HttpRequestHandlerId { get; } = "mcp-" + Guid.NewGuid().ToString("N");
+
+        public Task LogRequestError(Exception exception) => Task.CompletedTask;
+
+        [HttpMethod("POST", "/rpc")]
+        public async Task Rpc(HttpRequestArgs args)
+        {
+            var body = args.Request.GetContentBody();
+            var token = args.Request.Headers.FirstOrDefault(h => string.Equals(h.Name, "X-Token", StringComparison.OrdinalIgnoreCase))?.Value;
+            if (!_discovery.IsAuthorized(token))
+            {
+                Refused++;
+                args.Response.WriteString(McpEnvelope.Fail("UNAUTHORIZED", null).ToString(), "application/json");
+                return;
+            }
+            var answer = await _rpc.Handle(body);
+            if (body.Contains("tools/call"))
+            {
+                _discovery.RotateToken();
+                _discovery.WriteDiscoveryFile(HttpServer.Port.Value, HttpServer.Url, HttpRequestHandlerId, null);
+            }
+            args.Response.WriteString(answer ?? string.Empty, "application/json");
+        }
+    }
+}
