@@ -115,6 +115,10 @@ namespace NeatView.Controls
             try
             {
                 UserControl control = Utils.Instantiate<UserControl>(dialogControlType ?? dialogVm.DialogControl, dialogVm);
+                // Every dialog view is created here, so its view model learns of the load here
+                // (Control, Dialog and OnLoaded come from LoadedCommand).
+                if (dialogVm != null)
+                    control.Loaded += (s, e) => dialogVm.LoadedCommand.Execute(e);
                 // Focus is remembered only for centred dialogs, and read before the dialog's
                 // content can take focus. Stretched dialogs leave focus where closing puts it.
                 IInputElement focusedElement = stretchContent ? null : Keyboard.FocusedElement;

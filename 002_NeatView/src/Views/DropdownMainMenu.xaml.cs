@@ -215,7 +215,7 @@ public partial class DropdownMainMenu : UserControl
     private void OnMenuItemClick(object sender, RoutedEventArgs e)
     {
         var button = (Button)sender;
-        // Items with children open a flyout; any other item closes the menu.
+        // Items with children open a flyout; any other item closes the menu and runs its command.
         if (button.DataContext is global::NeatView.Misc.MenuItem menuItem && menuItem.HasItems)
         {
             ToggleFlyout(button, menuItem.Items, null);
@@ -223,6 +223,11 @@ public partial class DropdownMainMenu : UserControl
         else
         {
             Close();
+            // The item's own command runs once the menu has closed.
+            if (button.DataContext is global::NeatView.Misc.MenuItem item && item.Command?.CanExecute(item.CommandParameter) == true)
+            {
+                item.Command.Execute(item.CommandParameter);
+            }
         }
     }
 

@@ -17,5 +17,12 @@ namespace NeatView.Views
       DataContext = Dx = viewModel;
       InitializeComponent();
     }
+
+    // The selected page's own view is shown beside the tab strip.
+    private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+      if (e.OriginalSource == TabControl && TabControl.SelectedItem is DialogViewModel page)
+        StaticSubDialogOverlay.ShowStaticDialog(page);
+    }
   }
 }
