@@ -12,7 +12,7 @@ namespace Ixvanix.Notes.Extensions
         /// Values are read from the note when the event is built, together with the dialog id
         /// passed in by the caller.
         /// </summary>
-        public static async Task SendNoteCreated(this ITriggerService triggerService, NoteItem note, Guid sourceDialogId)
+        public static async Task SendNoteCreated(this ITriggerService triggerService, NoteItem note, Guid sourceDialogId = new Guid())
         {
             await triggerService.Push(new NoteCreated
             {

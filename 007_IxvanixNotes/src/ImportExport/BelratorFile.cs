@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -18,6 +19,16 @@ namespace Ixvanix.Notes.ImportExport
 
         private const string CipherName = "CIPHER_NAME";
         private const string KeyContext = "KEY_CONTEXT";
+
+        public const string JsonEntryName = "notes.json";
+
+        /// <summary>
+        /// A path without an extension gets ".belrator"; any other path is kept as given.
+        /// </summary>
+        public static string ToZipPath(string path)
+        {
+            return string.IsNullOrEmpty(Path.GetExtension(path)) ? path + ".belrator" : path;
+        }
 
         public static bool IsLegacyArchive(byte[] bytes)
         {
@@ -110,7 +121,7 @@ namespace Ixvanix.Notes.ImportExport
                 || !string.Equals(kdf.Value<string>("name"), "Argon2id", StringComparison.Ordinal)
                 || !string.Equals(root.Value<string>("cipher"), CipherName, StringComparison.Ordinal))
             {
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
 
             // Argon2 parameters come from the file, so they are bounded before key derivation to
@@ -122,7 +133,7 @@ namespace Ixvanix.Notes.ImportExport
             var salt = DecodeBase64(kdf.Value<string>("salt"));
             // Salt must be 16 to 64 bytes; the writer always uses 32.
             if (salt.Length < 16 || salt.Length > 64)
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
 
             var keys = NoteCrypto.DeriveKeys(KeyContext, password, salt, iterations, memoryKiB, parallelism);
             var encKey = keys.Item1;
@@ -134,7 +145,7 @@ namespace Ixvanix.Notes.ImportExport
             }
             catch (FormatException)
             {
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
             catch (CryptographicException)
             {
@@ -153,14 +164,14 @@ namespace Ixvanix.Notes.ImportExport
             }
             catch (JsonException)
             {
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
             // The inner wrapper must repeat the format and the outer version, so tampering with
             // the unencrypted version field is detected after decryption.
             if (!string.Equals(wrapper.Value<string>("format"), "belrator", StringComparison.Ordinal)
                 || wrapper.Value<int?>("version") != root.Value<int?>("version"))
             {
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
             return ReadNoteArray(wrapper["notes"]);
         }
@@ -168,7 +179,7 @@ namespace Ixvanix.Notes.ImportExport
         private static JObject ReadRoot(byte[] bytes)
         {
             if (bytes == null || bytes.Length == 0)
-                throw new BelratorFileException(BelratorFileError.NotBelratorFile);
+                throw new BelratorFileException(BelratorFileError.NotABelratorFile);
             // Files above MaxFileBytes (256 MiB) are rejected before decoding.
             if (bytes.Length > MaxFileBytes)
                 throw new BelratorFileException(BelratorFileError.TooLarge);
@@ -180,9 +191,9 @@ namespace Ixvanix.Notes.ImportExport
                 // of being replaced.
                 var text = new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
                 // Anything not starting with an object brace after trimming a BOM and whitespace
-                // is reported as NotBelratorFile, not Malformed.
+                // is reported as NotABelratorFile, not Damaged.
                 if (!text.StartsWith("{", StringComparison.Ordinal))
-                    throw new BelratorFileException(BelratorFileError.NotBelratorFile);
+                    throw new BelratorFileException(BelratorFileError.NotABelratorFile);
                 root = JObject.Parse(text);
             }
             catch (BelratorFileException)
@@ -191,24 +202,24 @@ namespace Ixvanix.Notes.ImportExport
             }
             catch (Exception ex) when (ex is JsonException || ex is DecoderFallbackException)
             {
-                throw new BelratorFileException(BelratorFileError.NotBelratorFile);
+                throw new BelratorFileException(BelratorFileError.NotABelratorFile);
             }
 
             if (!string.Equals(root.Value<string>("format"), "belrator", StringComparison.Ordinal))
-                throw new BelratorFileException(BelratorFileError.NotBelratorFile);
+                throw new BelratorFileException(BelratorFileError.NotABelratorFile);
 
             int? version;
-            // A version value that cannot convert to int is Malformed, not NotBelratorFile.
+            // A version value that cannot convert to int is Damaged, not NotABelratorFile.
             try { version = root.Value<int?>("version"); }
-            catch (Exception) { throw new BelratorFileException(BelratorFileError.Malformed); }
-            // Files without a version or below version 2 are rejected as Malformed, so only
+            catch (Exception) { throw new BelratorFileException(BelratorFileError.Damaged); }
+            // Files without a version or below version 2 are rejected as Damaged, so only
             // version 2 up to CurrentVersion is accepted.
             if (version is null || version < 2)
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             // A version above CurrentVersion is reported separately so the caller can tell the
             // user the file is from a newer app.
             if (version > CurrentVersion)
-                throw new BelratorFileException(BelratorFileError.FromNewerVersion);
+                throw new BelratorFileException(BelratorFileError.NewerVersion);
             return root;
         }
 
@@ -229,7 +240,7 @@ namespace Ixvanix.Notes.ImportExport
         {
             var arr = token as JArray;
             if (arr == null)
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
 
             var list = new List<NoteExportItem>(arr.Count);
             try
@@ -238,10 +249,10 @@ namespace Ixvanix.Notes.ImportExport
                 {
                     var note = item as JObject;
                     if (note == null)
-                        throw new BelratorFileException(BelratorFileError.Malformed);
+                        throw new BelratorFileException(BelratorFileError.Damaged);
                     var content = note.Value<string>("content") ?? string.Empty;
                     // Non-empty content must itself parse as JSON; a parse failure makes the whole
-                    // file Malformed.
+                    // file Damaged.
                     if (content.Length > 0) JToken.Parse(content);
                     list.Add(new NoteExportItem
                     {
@@ -260,7 +271,7 @@ namespace Ixvanix.Notes.ImportExport
             }
             catch (Exception)
             {
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
             return list;
         }
@@ -289,15 +300,15 @@ namespace Ixvanix.Notes.ImportExport
 
         /// <summary>
         /// Returns the integer at key only if it lies in min..max inclusive; missing, non-integer
-        /// or out-of-range values throw Malformed.
+        /// or out-of-range values throw Damaged.
         /// </summary>
         private static int InRange(JObject kdf, string key, int min, int max)
         {
             int? v;
             try { v = kdf.Value<int?>(key); }
-            catch (Exception) { throw new BelratorFileException(BelratorFileError.Malformed); }
+            catch (Exception) { throw new BelratorFileException(BelratorFileError.Damaged); }
             if (v == null || v < min || v > max)
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             return v.Value;
         }
 
@@ -310,7 +321,7 @@ namespace Ixvanix.Notes.ImportExport
             }
             catch (FormatException)
             {
-                throw new BelratorFileException(BelratorFileError.Malformed);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
         }
     }

@@ -190,7 +190,7 @@ namespace Ixvanix.Notes.Services.Implementation
             // Refuse files over 256 MB (268435456 bytes) before reading them, because the whole
             // file is loaded into memory at once.
             if (fileInfo.Length > 268435456) // 256 MB
-                throw new BelratorFileException(BelratorFileError.SizeLimitExceeded);
+                throw new BelratorFileException(BelratorFileError.TooLarge);
 
             return File.ReadAllBytes(filePath);
         }
@@ -200,7 +200,7 @@ namespace Ixvanix.Notes.Services.Implementation
             var encrypted = IsLegacyEncrypted(data);
 
             // Fail early with PasswordRequired rather than letting the zip library throw later,
-            // which would be reported as PasswordIncorrect.
+            // which would be reported as WrongPassword.
             if (encrypted && string.IsNullOrEmpty(password))
                 throw new BelratorFileException(BelratorFileError.PasswordRequired);
 
@@ -232,16 +232,16 @@ namespace Ixvanix.Notes.Services.Implementation
             {
                 // A ZipException on an encrypted legacy archive is reported as a wrong password.
                 // On an unencrypted one it means the archive itself is broken.
-                throw new BelratorFileException(encrypted ? BelratorFileError.PasswordIncorrect : BelratorFileError.FileCorrupt);
+                throw new BelratorFileException(encrypted ? BelratorFileError.WrongPassword : BelratorFileError.Damaged);
             }
             catch (JsonException)
             {
-                throw new BelratorFileException(BelratorFileError.FileCorrupt);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
 
             // Reached only when the archive has no file entry named BelratorFile.JsonEntryName, so it
             // is treated as corrupt.
-            throw new BelratorFileException(BelratorFileError.FileCorrupt);
+            throw new BelratorFileException(BelratorFileError.Damaged);
         }
 
         private static bool IsLegacyEncrypted(byte[] data)
@@ -262,7 +262,7 @@ namespace Ixvanix.Notes.Services.Implementation
             }
             catch (ZipException)
             {
-                throw new BelratorFileException(BelratorFileError.FileCorrupt);
+                throw new BelratorFileException(BelratorFileError.Damaged);
             }
 
             return false;

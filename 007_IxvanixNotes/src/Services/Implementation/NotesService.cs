@@ -65,11 +65,11 @@ namespace Ixvanix.Notes.Services.Implementation
 
         public async Task Delete(string id)
         {
-            // The note is read before removal because its Id goes into the deleted event;
+            // The note is read before removal because its name goes into the deleted event;
             // afterwards storage no longer has it.
             var note = _storageService.GetNote(id);
             _storageService.RemoveNote(id);
-            await TriggerService.SendNoteDeleted(id, note.Id);
+            await TriggerService.SendNoteDeleted(id, note.Name);
         }
 
         public async Task ToggleStar(string id)
