@@ -21,6 +21,17 @@ public sealed class AppTile
 
     public System.Windows.Media.Brush HoverBrush { get; }
 
+    public AppTile(string title, string subtitle, string url, string logoResourcePath, Color accent)
+    {
+        Title = title;
+        Subtitle = subtitle;
+        _description = url;
+        Logo = LoadAsset(logoResourcePath);
+        TileBackground = Frozen(new SolidColorBrush(Translucent(accent, 32)));
+        BorderBrush = Frozen(new SolidColorBrush(Translucent(accent, 96)));
+        HoverBrush = Frozen(new SolidColorBrush(Translucent(accent, 64)));
+    }
+
     private static readonly string AssemblyName = Assembly.GetExecutingAssembly().GetName().Name;
     /// <summary>
     /// The image is read into memory and frozen, so it holds no stream open and can be shared

@@ -134,7 +134,14 @@ internal sealed class AudioPlayer : IDisposable
 
             // Disposes the pipeline when playback ends by itself or fails. This can overlap with
             // Stop, so every disposal step tolerates repeats.
-            output.PlaybackStopped += (_, __) => SafeStopPlayback(output, reader);
+            output.PlaybackStopped += (_, e) =>
+            {
+                SafeStopPlayback(output, reader);
+                // A dropped stream ends here with its exception: tells the subscribers so they
+                // stop showing it as live.
+                if (e.Exception != null)
+                    _playbackError?.Invoke(this, e.Exception);
+            };
 
             output.Init(volume);
 

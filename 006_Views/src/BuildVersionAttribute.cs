@@ -4,7 +4,7 @@ using System;
 /// Allowed at most once per module.
 /// </summary>
 [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
-[OrderPriorityAttributeMarker]
+[Ixvanix.Models.Attributes.OrderPriority]
 internal sealed class BuildVersionAttribute : Attribute {
     public readonly int version;
 

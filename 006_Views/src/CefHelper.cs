@@ -77,7 +77,7 @@ public static class CefHelper
             try
             {
                 // initialize the directory for this process
-                _cefDataDir = Path.Combine(SettingsCommon.DataDir, @"temp\cef");
+                _cefDataDir = Path.Combine(DirectoryConfigurationProvider.GetDataDir(), @"temp\cef");
                 if (!Directory.Exists(_cefDataDir))
                     Directory.CreateDirectory(_cefDataDir);
 

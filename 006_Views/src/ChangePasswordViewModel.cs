@@ -199,3 +199,21 @@ internal sealed partial class ChangePasswordViewModel : DialogViewModel<Views.Ch
         public PasswordChangeInput input;
     }
 }
+
+internal sealed partial class ChangePasswordViewModel
+{
+    private sealed partial class PasswordChangeContext
+    {
+        public bool VerifyCurrentPassword() => PasswordHashingUtility.VerifyPassword(input.currentPassword, salt, passwordVerifier);
+    }
+
+    private sealed partial class PasswordChangeInput
+    {
+        /// <summary>A fresh salt and the verifier of the new password under it.</summary>
+        public (string, string) CreateNewPasswordVerifier()
+        {
+            var newSalt = PasswordHashingUtility.CreateSalt();
+            return (newSalt, PasswordHashingUtility.CreateVerifier(newPassword, newSalt));
+        }
+    }
+}

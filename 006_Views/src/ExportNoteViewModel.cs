@@ -183,7 +183,7 @@ internal sealed class ExportNoteViewModel : DialogViewModel<ExportSingleNoteDial
                 // Verification runs off the UI thread, since a salted verifier check can be slow
                 // enough to freeze the dialog.
                 var isVaultPassword = await Task.Run(() =>
-                    PasswordService.VerifyPassword(password, salt, passwordVerifier));
+                    PasswordHashingUtility.VerifyPassword(password, salt, passwordVerifier));
 
                 if (isVaultPassword)
                 {

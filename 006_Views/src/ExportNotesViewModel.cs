@@ -4,8 +4,6 @@ using Ixvanix.Common.Localization;
 using Ixvanix.Models.Models.Misc;
 using Ixvanix.Models.Settings;
 using Ixvanix.Requests.Requests;
-using NeatView.Ixvanix.Common;
-using NeatView.Ixvanix.Misc;
 using NeatView.Controls;
 using NeatView.Misc;
 using NeatView.ViewModels;
@@ -149,7 +147,7 @@ internal sealed class ExportNotesViewModel : DialogViewModel<ExportNotesDialog>
                 return;
             }
 
-            if (password != Dialog.PasswordRepeat.Password)
+            if (password != Dialog.PasswordSecond.Password)
             {
                 Messages.Add(UiMessage.AsError(Loc.Get("Dialogs.SetEncryption.Error.PasswordMismatch")));
                 return;
@@ -161,7 +159,7 @@ internal sealed class ExportNotesViewModel : DialogViewModel<ExportNotesDialog>
             {
                 var salt = GetSettings().Salt!;
                 var verifier = GetSettings().PasswordVerifier!;
-                if (await Task.Run(() => CryptoState.VerifyKdf(password, salt, verifier)))
+                if (await Task.Run(() => PasswordHashingUtility.VerifyPassword(password, salt, verifier)))
                 {
                     Messages.Add(UiMessage.AsError(Loc.Get("Dialogs.ExportNote.Error.VaultPassword")));
                     return;
@@ -197,7 +195,7 @@ internal sealed class ExportNotesViewModel : DialogViewModel<ExportNotesDialog>
             // The password boxes are cleared only after a successful export. On failure the user
             // can retry without typing them again.
             Dialog.PasswordFirst.Clear();
-            Dialog.PasswordRepeat.Clear();
+            Dialog.PasswordSecond.Clear();
             if (revealAfterExport)
                 Process.Start("explorer.exe", $"/select,\"{path}\"");
 

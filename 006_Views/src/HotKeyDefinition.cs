@@ -20,6 +20,9 @@ public sealed class HotKeyDefinition
         _hotKeys = hotKeys.Select(ParsedKeyGesture.Parse).Where(x => x.IsValid()).ToList();
     }
 
+    /// <summary>The action id the overrides are stored under.</summary>
+    public string Key => _name;
+
     public string GetName()
     {
         return _name;

@@ -9,6 +9,7 @@ using Ixvanix.Models.Settings;
 using NeatView.Controls;
 using NeatView.Misc;
 using NeatView.ViewModels;
+using HotKeyItem = Views.HotkeyItemViewModel;
 
 internal sealed class HotKeySettingsViewModel : DialogViewModel<Views.HotkeysSettingsView>
 {

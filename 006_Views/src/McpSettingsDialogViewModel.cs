@@ -384,7 +384,8 @@ internal static class McpConfigManager
     private static ViewStateHolder ConfigFailure(string message)
     {
         var result = new ViewStateHolder();
-        result.SetMode(McpMessageKind.Error);
+        // Default is the kind the connect dialog shows as a failure; every other kind reads as done.
+        result.SetMode(McpMessageKind.Default);
         result.SetLabel(message);
         return result;
     }

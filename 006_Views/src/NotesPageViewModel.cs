@@ -517,11 +517,11 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
             }
 
             _busyDialog = new BusyDialogViewModel();
-            Dialog.dialogOverlay.ShowDialog(_busyDialog, isModal: false);
+            Dialog.dialogOverlay.ShowDialog(_busyDialog, fillBackground: false);
 
             // If the toolbar reports false, the editor browser is not ready. The busy overlay is
             // closed and no handler is built, so every editor operation stays a no-op.
-            var onWindowLoaded = await Dialog.toolbar.cyr();
+            var onWindowLoaded = await Dialog.toolbar.WaitForInitializationAsync();
             if (!onWindowLoaded)
             {
                 _busyDialog?.Close();
@@ -530,7 +530,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
             }
 
             // Initialize the editor on the browser hosted in the Notes view.
-            var browser = Dialog.toolbar.cyq();
+            var browser = Dialog.toolbar.GetChromiumBrowser();
             _httpHandler = new NotesHttpHandler(browser, this).BuildUp();
 
             // The handler did not exist when the note was selected above, so the content is loaded
@@ -544,7 +544,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
 
             Logger.LogError(ex, "Load notes dialog");
 
-            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.ErrorV2(ex, onMethodErrored: nameof(OnLoaded)), isModal: false);
+            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.ErrorV2(ex, module: nameof(OnLoaded)), fillBackground: false);
         }
     }
 
@@ -606,7 +606,8 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
         await base.OnClosing(e);
 
         // The toolbar is disposed last, because SaveNote above still reads content from the editor
-        // it hosts.
+        // it hosts. The tab's handler leaves the server with it.
+        _httpHandler?.Dispose();
         Dialog.toolbar.Dispose();
     }
 
@@ -1086,7 +1087,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
 
         try
         {
-            Dialog.dialogOverlay.ShowDialog(busyDialog, isModal: false);
+            Dialog.dialogOverlay.ShowDialog(busyDialog, fillBackground: false);
 
             var saveFileDialog = new SaveFileDialog()
             {
@@ -1215,7 +1216,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
             {
                 Logger.LogWarning("Export note as .belrator: the editor returned no content");
 
-                await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(Loc.Get("Dialogs.ExportNote.Error.NoContent"), onMethodErrored: nameof(OnExportToBelrator)));
+                await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(Loc.Get("Dialogs.ExportNote.Error.NoContent"), module: nameof(OnExportToBelrator)));
                 return;
             }
 
@@ -1226,7 +1227,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
         {
             Logger.LogError(ex, $"Export note as .belrator");
 
-            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(Loc.Get("Dialogs.ExportNotes.Error.ExportFailed", ex.Message), onMethodErrored: nameof(OnExportToBelrator)));
+            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(Loc.Get("Dialogs.ExportNotes.Error.ExportFailed", ex.Message), module: nameof(OnExportToBelrator)));
         }
     }
 
@@ -1281,7 +1282,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
         {
             Logger.LogError(ex, $"Rename note");
 
-            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(onMethodErrored: nameof(OnRename)));
+            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(module: nameof(OnRename)));
         }
     }
 
@@ -1300,7 +1301,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
         }
 
         var dialog = new NoteInfoDialog(messageModel).BuildUp();
-        await Dialog.dialogOverlay.ShowDialog(DialogsUtil.AsTitleDialog(dialog, isNonClosable: true));
+        await Dialog.dialogOverlay.ShowDialog(DialogsUtil.AsTitleDialog(dialog, showCloseButton: false));
     }
 
     /// <summary>
@@ -1399,9 +1400,10 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
             if (!dialog.DialogResult)
                 return;
 
-            // When there is no editor the await gets null, and the session keeps its last
+            // When there is no editor the content is null, and the session keeps its last
             // in-memory content.
-            var content = await _httpHandler?.GetContentAsync();
+            var handler = _httpHandler;
+            var content = handler != null ? await handler.GetContentAsync() : null;
             if (content != null)
             {
                 _session.Content = content;
@@ -1426,7 +1428,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
         {
             Logger.LogError(ex, "Save a session note to the vault");
 
-            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(onMethodErrored: nameof(OnSaveSessionNote)));
+            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.Error(module: nameof(OnSaveSessionNote)));
         }
     }
 

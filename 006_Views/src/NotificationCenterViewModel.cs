@@ -122,3 +122,14 @@ public sealed partial class NotificationCenterViewModel : ViewModelBase, IBuildU
         public ChromeNotificationAdded notification;
     }
 }
+
+public sealed partial class NotificationCenterViewModel
+{
+    private sealed partial class NotificationAddedClosure
+    {
+        public void Apply()
+        {
+            Owner.Items.Add(new ChromeNotificationViewModel(notification.Notification));
+        }
+    }
+}

@@ -327,4 +327,19 @@ public sealed class ParsedKeyGesture : InputGesture, System.IEquatable<ParsedKey
         // in.
         return ((int)Key * 397) ^ (int)this.GetModifiers();
     }
+
+    /// <summary>True when <paramref name="text"/> parses to this same chord.</summary>
+    public bool IsShortcut(string text)
+    {
+        return Equals(Parse(text));
+    }
+}
+
+public static class ParsedKeyGestureExtensions
+{
+    /// <summary>False for a gesture that did not parse (null).</summary>
+    public static bool IsValid(this ParsedKeyGesture gesture)
+    {
+        return gesture != null;
+    }
 }

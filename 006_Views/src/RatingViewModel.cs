@@ -61,7 +61,7 @@ internal sealed class RatingViewModel : DialogViewModel<RatingDialog>
         catch (Exception)
         {
             // On failure an error is shown, but the dialog still closes with a true result.
-            await Dialog.DialogOverlay.ShowDialog(DialogsUtil.Error(action: "PostToServerAndClose"));
+            await Dialog.DialogOverlay.ShowDialog(DialogsUtil.Error(module: "PostToServerAndClose"));
             CloseDialog(true);
         }
         finally

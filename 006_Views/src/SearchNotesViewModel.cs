@@ -174,6 +174,18 @@ internal sealed class SearchNotesViewModel : DialogViewModel<SearchNotesDialog>
 
         // The current query is passed along with the note to the notes page.
         var vm = new NotesPageViewModel(new NoteViewModel(result.Note), _query).BuildUp(false);
-        TabsControl.TabsControlManager.Instance.Open(vm, null, true);
+        NeatView.Controls.TabsControl.TabsControlManager.Instance.Open(vm, null, true);
     }
+}
+
+/// <summary>
+/// Where the search dialog stands: nothing searched, searching, or the outcome of the last search.
+/// </summary>
+internal enum LoadState
+{
+    Idle,
+    Loading,
+    ResultsFound,
+    NoResults,
+    Error
 }

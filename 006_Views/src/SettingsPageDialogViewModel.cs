@@ -25,14 +25,15 @@ internal sealed class SettingsPageDialogViewModel : NeatView.ViewModels.Settings
             new McpSettingsViewModel().BuildUp(false),
         };
         // Called after the collection is filled, since it works from the final list of sections.
-        RefreshMarginsMap(Items);
+        RefreshMarginsMap(Items, 0);
     }
 
     /// <summary>
     /// A reopened tab is built as a fresh instance rather than reusing this one.
     /// </summary>
     public ClosedTab DescribeForReopen() =>
-        new ClosedTab(Title, () => new SettingsPageDialogViewModel(), () => Dialog.TabControl?.AddNewTab(), "settings");
+        new ClosedTab(Title, () => FlatIcon.Get("SettingsIcon"),
+            () => TabsControlManager.Instance.Open(new SettingsPageDialogViewModel().BuildUp(false), null, true), "settings");
 
     public override object Icon => FlatIcon.Get("SettingsIcon");
 

@@ -57,13 +57,18 @@ internal sealed class UnlockNotesViewModel : DialogViewModel<UnlockNotesDialog>
 
             // Key derivation runs off the UI thread so the dialog stays responsive. Unlock is
             // attempted only after the verifier matches.
-            if (!await Task.Run(() => CryptoState.VerifyKdf(masterPassword, salt, verifier)))
+            if (!await Task.Run(() => PasswordHashingUtility.VerifyPassword(masterPassword, salt, verifier)))
             {
                 Messages.Add(UiMessage.AsError(Loc.Get("Dialogs.UnlockNotes.Error.IncorrectPassword")));
                 return;
             }
 
-            await Task.Run(() => NoteEncryptionRequestsService.Unlock(masterPassword));
+            // The vault stays locked when Unlock refuses the password, so the dialog stays open.
+            if (!await Task.Run(() => NoteEncryptionRequestsService.Unlock(masterPassword)))
+            {
+                Messages.Add(UiMessage.AsError(Loc.Get("Dialogs.UnlockNotes.Error.IncorrectPassword")));
+                return;
+            }
 
             // Closing must be re-allowed before CloseDialog, or PreventClose would block it.
             PreventClose = false;

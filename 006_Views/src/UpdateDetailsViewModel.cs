@@ -2,9 +2,6 @@ using Ixvanix.Common;
 using Ixvanix.Common.Localization;
 using Ixvanix.Models.Settings;
 using CefSharp;
-using NeatView.Ixvanix.Common;
-using NeatView.Ixvanix.Localization;
-using NeatView.Ixvanix.Misc;
 using NeatView.Controls;
 using NeatView.Misc;
 using NeatView.ViewModels;
@@ -45,9 +42,9 @@ public sealed class UpdateDetailsViewModel : DialogViewModel<UpdateDetailsDialog
     {
         // Navigation and script injection are skipped when the browser never initialized, which
         // leaves the panel blank.
-        if (await Dialog.Container.IsBrowserInitializedAsync())
+        if (await Dialog.Container.WaitForInitializationAsync())
         {
-            var web = Dialog.Container.GetBrowser();
+            var web = Dialog.Container.GetChromiumBrowser();
             // "embedded=true" is appended as a query string, so src is expected to carry no query
             // of its own.
             web.LoadUrl($"{src}?embedded=true");

@@ -4,7 +4,7 @@ namespace Views
 {
     internal sealed partial class AboutDialog : System.Windows.Controls.UserControl
     {
-        internal AboutDialog(AboutViewModel viewModel)
+        internal AboutDialog(AboutDialogViewModel viewModel)
         {
             // The view model is set before InitializeComponent so bindings resolve against it on
             // first load.

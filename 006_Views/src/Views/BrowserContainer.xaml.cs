@@ -124,7 +124,7 @@ namespace Views
         private void CreateBrowser()
         {
             browser = new ChromiumWebBrowser();
-            browser.MenuHandler = new ContextMenuHandler();
+            browser.MenuHandler = new SpellcheckContextMenuHandler();
 
             // The browser is added to the tree last, after the handler is attached, so the
             // initialized event cannot be missed.
@@ -198,6 +198,18 @@ namespace Views
         private sealed partial class RequestContextHolder
         {
             public IRequestContext RequestContext;
+        }
+
+        private sealed partial class RequestContextHolder
+        {
+            /// <summary>
+            /// Turns on the spellchecker with the dictionaries of the app's language.
+            /// </summary>
+            public void Configure()
+            {
+                RequestContext.SetPreference("browser.enable_spellchecking", true, out _);
+                RequestContext.SetPreference("spellcheck.dictionaries", new System.Collections.Generic.List<string>(CefHelper.GetLocales()), out _);
+            }
         }
     }
 }

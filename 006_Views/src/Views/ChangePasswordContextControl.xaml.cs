@@ -36,5 +36,15 @@ namespace Views {
 			}
 		}
 
+		/// <summary>The token is shown, not edited, so typed text never reaches the box.</summary>
+		private static void OnPasswordPreviewTextInput(object sender, TextCompositionEventArgs e) {
+			e.Handled = true;
+		}
+
+		/// <summary>Pasting would replace the token in the box, so it is cancelled.</summary>
+		private static void OnPasswordPasting(object sender, DataObjectPastingEventArgs e) {
+			e.CancelCommand();
+		}
+
 	}
 }

@@ -5,7 +5,7 @@ namespace Views
 {
     internal sealed partial class DeleteNoteDialog : System.Windows.Controls.UserControl
     {
-        internal DeleteNoteDialog(DeleteNoteViewModel viewModel)
+        internal DeleteNoteDialog(DeleteNoteDialogViewModel viewModel)
         {
             // The view model is set before InitializeComponent so bindings resolve against it on
             // first load.

@@ -4,7 +4,7 @@ namespace Views
 {
     internal sealed partial class ExportSingleNoteDialog : System.Windows.Controls.UserControl
     {
-        internal ExportSingleNoteDialog(ExportSingleNoteViewModel viewModel)
+        internal ExportSingleNoteDialog(ExportNoteViewModel viewModel)
         {
             // The view model is set before InitializeComponent so bindings resolve against it on
             // first load.

@@ -13,7 +13,7 @@ using NeatView.ViewModels;
 namespace Views {
         internal sealed partial class HotkeysSettingsView : System.Windows.Controls.UserControl
         {
-            internal HotkeysSettingsView(HotkeysSettingsViewModel viewModel)
+            internal HotkeysSettingsView(HotKeySettingsViewModel viewModel)
             {
                 DataContext = viewModel;
                 InitializeComponent();

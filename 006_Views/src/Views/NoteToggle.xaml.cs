@@ -208,7 +208,7 @@ namespace Views {
 				typeof(NotesSortBy),
 				typeof(NoteListView),
 				new PropertyMetadata(
-					NotesSortBy.Created,
+					NotesSortBy.CreationDate,
 					(d, e) => (d as NoteListView)?.ApplySortFromProperty((NotesSortBy)e.NewValue)));
 		/// <summary>The sort key</summary>
 		public NotesSortBy SortBy {
@@ -291,11 +291,11 @@ namespace Views {
 			NotesSortBy value
 		) {
 			// The category and starred keys are re-added first so grouping and starring order
-			// survive a sort change. Any value other than Updated sorts by Created.
+			// survive a sort change. Any value other than LastModificationDate sorts by Created.
 			this.view.SortDescriptions.Clear();
 			this.view.SortDescriptions.Add(new SortDescription("Category", ListSortDirection.Ascending));
 			this.view.SortDescriptions.Add(new SortDescription("IsStarred", ListSortDirection.Descending));
-			var property = value == NotesSortBy.Updated ? "Updated" : "Created";
+			var property = value == NotesSortBy.LastModificationDate ? "Updated" : "Created";
 			this.view.SortDescriptions.Add(new SortDescription(property, ListSortDirection.Descending));
 			this.RefreshFilteredItems();
 		}
@@ -495,7 +495,7 @@ namespace Views {
 			// Adding Count keeps the index non-negative before the modulo. With no current item,
 			// Down picks index 0 and Up picks the last. With five notes and the first selected, Up
 			// gives (0 - 1 + 5) % 5, which is 4.
-			var index = ((current != null ? notes.IndexOf(current) : -1) + delta + notes.Count) % notes.Count;
+			var index = ((current != null ? notes.IndexOf(current) : (delta > 0 ? -1 : 0)) + delta + notes.Count) % notes.Count;
 			// Arrow moves only highlight a row. SelectedNote is unchanged until Enter or a click.
 			this.suppressSelectionChanged = true;
 			try {

@@ -24,6 +24,25 @@ namespace Views
             Unloaded += (_, __) => OnUnloaded(viewModel);
         }
         /// <summary>
+        /// Binds the notes shortcuts to this view while it is shown.
+        /// </summary>
+        private void OnLoaded(NotesPageViewModel viewModel)
+        {
+            _inputBindings?.Dispose();
+            _inputBindings = new InputBindingManager(this)
+                .Bind("Notes.New", viewModel.CreateNewCommand, null)
+                .Bind("Notes.Find", viewModel.ToggleSearchCommand, null)
+                .Bind("Notes.Rename", viewModel.RenameCommand, null);
+            _inputBindings.ApplyBindings();
+        }
+
+        private void OnUnloaded(NotesPageViewModel viewModel)
+        {
+            _inputBindings?.Dispose();
+            _inputBindings = null;
+        }
+
+        /// <summary>
         /// Showing the box focuses it and selects its text for immediate overwrite; hiding it hands
         /// focus back through the view model.
         /// </summary>

@@ -409,7 +409,7 @@ public partial class MainWindowViewModel : TabbedWindowViewModel, IBuildUpInitia
 
     protected override void OnMainWindowClosed()
     {
-        TriggerService.UnsubscribeFromAll(true);
+        TriggerService.UnsubscribeFromAll(this);
         McpBridgeHelper.RemoveDiscovery();
         try
         {
@@ -463,7 +463,7 @@ public partial class MainWindowViewModel : TabbedWindowViewModel, IBuildUpInitia
 
     private void ConnectAssistant()
     {
-        TriggerPushHelpers.PushShowTab(TriggerService, typeof(McpSettingsViewModel));
+        TriggerPushHelpers.PushType(TriggerService, typeof(McpSettingsViewModel));
     }
 
     #endregion

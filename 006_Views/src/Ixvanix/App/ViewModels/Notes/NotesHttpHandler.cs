@@ -26,7 +26,7 @@ namespace Ixvanix.App.ViewModels.Notes
     {
         public IConfiguration Configuration { get; set; }
 
-        private ILogger<NotesHttpHandler> Logger { get; set; }
+        public ILogger<NotesHttpHandler> Logger { get; set; }
 
         public ISettingService SettingsService { get; set; }
 
@@ -231,7 +231,7 @@ namespace Ixvanix.App.ViewModels.Notes
         {
             var requestBody = args.Request.GetContentBody();
 
-            _notesPageViewModel.Save(requestBody);
+            _notesPageViewModel.SaveNoteContent(requestBody);
             await Task.CompletedTask;
         }
 
@@ -344,6 +344,8 @@ namespace Ixvanix.App.ViewModels.Notes
             // AppSkin.Current holds a reference to this handler through the event. Unsubscribing
             // lets the handler and its browser be released.
             AppSkin.Current.SkinChanged -= Current_SkinChanged;
+            // The base removes this handler from the server, so its routes stop answering.
+            base.Dispose();
         }
 
         private void Current_SkinChanged(object sender, global::System.EventArgs e)

@@ -1,0 +1,13 @@
+namespace Ixvanix.App.ViewModels.Chrome
+{
+    /// <summary>
+    /// Where the radio stands with its stream.
+    /// </summary>
+    public enum ConnectionState
+    {
+        Ready,
+        Connecting,
+        Playing,
+        Failed
+    }
+}
