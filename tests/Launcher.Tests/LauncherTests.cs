@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using Mcp.Bridge;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 public class LauncherTests : IDisposable
@@ -21,7 +24,9 @@ public class LauncherTests : IDisposable
         return dir;
     }
 
-    private (int code, string stdout, string stderr) Run(params string[] args)
+    private (int code, string stdout, string stderr) Run(params string[] args) => Run(null, null, args);
+
+    private (int code, string stdout, string stderr) Run(string input, string dataHome, params string[] args)
     {
         var exe = Path.Combine(_root, "belrator-mcp.exe");
         File.Copy(LauncherExe, exe, true);
@@ -29,8 +34,10 @@ public class LauncherTests : IDisposable
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
+        if (dataHome != null) info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
         using (var p = Process.Start(info))
         {
+            if (input != null) p.StandardInput.Write(input);
             p.StandardInput.Close();
             var stdout = p.StandardOutput.ReadToEndAsync();
             var stderr = p.StandardError.ReadToEndAsync();
@@ -76,5 +83,53 @@ public class LauncherTests : IDisposable
         Assert.Equal(2, code);
         Assert.Equal("", stdout);
         Assert.Contains("No installed Belrator found", stderr);
+    }
+
+    [Fact]
+    public void AnMcpClientReachesBelratorMcpStdioThroughTheLauncher()
+    {
+        // An installed layout: the launcher beside app-1.0.0/ holding Belrator's build output.
+        var built = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        var output = Path.Combine(built.Parent.Parent.Parent.Parent.Parent.FullName, "006_Views", "bin", built.Parent.Name, built.Name);
+        var app = Path.Combine(_root, "app-1.0.0");
+        foreach (var dir in Directory.GetDirectories(output, "*", SearchOption.AllDirectories))
+            Directory.CreateDirectory(dir.Replace(output, app));
+        foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
+            File.Copy(file, file.Replace(output, app));
+        // The app is not running: the bridge answers from the tools cache in the data folder
+        // (LocalApplicationData, which Mono takes from XDG_DATA_HOME).
+        var dataHome = Path.Combine(_root, "data");
+        new BridgeDiscovery(new Host(Path.Combine(dataHome, "BelratorData"))).WriteToolsCache(new Tools());
+
+        var (code, stdout, _) = Run(
+            "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2025-03-26\"}}\n" +
+            "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}\n" +
+            "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_status\",\"arguments\":{}}}\n",
+            dataHome);
+
+        Assert.Equal(0, code);
+        var answers = stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToArray();
+        Assert.Equal("2025-03-26", (string)answers[0]["result"]["protocolVersion"]);
+        Assert.Equal("belrator_status", (string)answers[1]["result"]["tools"][0]["name"]);
+        Assert.False((bool)JObject.Parse((string)answers[2]["result"]["content"][0]["text"])["running"]);
+    }
+
+    private sealed class Host : IMcpHost
+    {
+        public Host(string dataDir) => DataDir = dataDir;
+        public string DataDir { get; }
+        public string AppVersion => "1.0.0";
+        public string ServerName => "belrator";
+        public bool Enabled => true;
+        public bool WriteEnabled => true;
+        public bool AutomationEnabled => false;
+        public void Log(string message, Exception ex = null) { }
+    }
+
+    private sealed class Tools : IMcpToolSet
+    {
+        public JArray GetToolDefinitions() => new JArray(new JObject { ["name"] = "belrator_status", ["inputSchema"] = new JObject { ["type"] = "object" } });
+
+        public System.Threading.Tasks.Task<JObject> CallToolAsync(string name, JToken arguments) => throw new NotSupportedException();
     }
 }
