@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Autofac;
+using Ixvanix.App.Services.HttpHandlers;
+using Ixvanix.Common;
 using Mcp.Bridge;
 using NetVerge.HttpServer;
 using Newtonsoft.Json.Linq;
@@ -24,13 +27,16 @@ public class McpLauncherTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
+        McpServerTests.ContainerField.SetValue(null, null);
         if (Directory.Exists(_root)) Directory.Delete(_root, true);
     }
 
-    private static async Task<JObject[]> Run(params string[] messages)
+    private static Task<JObject[]> Run(params string[] messages) => Run(new StringReader(string.Join("\n", messages) + "\n"));
+
+    private static async Task<JObject[]> Run(TextReader input)
     {
         var output = new StringWriter();
-        await McpLauncher.RunLauncherAsync(new StringReader(string.Join("\n", messages) + "\n"), output);
+        await McpLauncher.RunLauncherAsync(input, output);
         Assert.DoesNotContain("\r", output.ToString());
         return output.ToString().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToArray();
     }
@@ -91,25 +97,27 @@ public class McpLauncherTests : IDisposable
     }
 
     [Fact]
-    public async Task WithTheAppRunningItForwardsAndRereadsARotatedToken()
+    public async Task WithTheAppRunningItForwardsAndRereadsARenewedToken()
     {
-        var discovery = new BridgeDiscovery(_host);
-        var controller = new RpcController(_host, discovery);
-        HttpServer.AddHandler(controller);
+        // The app's side: the real controller, its discovery published in the data folder the launcher reads.
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance(new TestAppInfo(_host.DataDir)).As<IAppInfoService>();
+        McpServerTests.ContainerField.SetValue(null, builder.Build());
+        HttpServer.AddHandler(new McpHttpController());
         HttpServer.Start();
-        discovery.WriteDiscoveryFile(HttpServer.Port.Value, HttpServer.Url, controller.HttpRequestHandlerId, null);
+        McpBridgeHelper.WriteDiscovery();
+        var old = McpBridgeHelper.GetToken();
 
-        var answers = await Run(
-            "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_status\"}}",
-            "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}",
-            "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"belrator_status\"}}");
+        var answers = await Run(new RenewingReader(
+            "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2024-11-05\"}}",
+            "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}",
+            "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}"));
 
-        // The first call rotates the token, so the second is refused once and then sent with the new one.
+        // The app answered (its version, not the launcher's), also after the token was renewed under the launcher.
+        Assert.NotEqual(old, McpBridgeHelper.GetToken());
         Assert.Equal(2, answers.Length);
-        Assert.True((bool)ToolResult(answers[0])["running"]);
-        Assert.Equal(1, (int)ToolResult(answers[0])["call"]);
-        Assert.Equal(2, (int)ToolResult(answers[1])["call"]);
-        Assert.Equal(1, controller.Refused);
+        Assert.Equal("9.9.9", (string)answers[0]["result"]["serverInfo"]["version"]);
+        Assert.Contains(answers[1]["result"]["tools"], t => (string)t["name"] == "belrator_write_note");
     }
 
     private sealed class Host : IMcpHost
@@ -126,52 +134,25 @@ public class McpLauncherTests : IDisposable
 
     private sealed class Tools : IMcpToolSet
     {
-        private int _calls;
-
         public JArray GetToolDefinitions() => new JArray(
             new JObject { ["name"] = "belrator_status", ["inputSchema"] = new JObject { ["type"] = "object" } },
             new JObject { ["name"] = "belrator_read_note", ["inputSchema"] = new JObject { ["type"] = "object" } });
 
         public Task<JObject> CallToolAsync(string name, JToken arguments) =>
-            Task.FromResult(McpEnvelope.Ok(new JObject { ["running"] = true, ["call"] = ++_calls }));
+            Task.FromResult(McpEnvelope.Ok(new JObject()));
     }
 
-    // The app side as McpHttpController does it: token check, then McpRpc; each call rotates the token.
-    private sealed class RpcController : IHttpController
+    // Renews the app's token before handing out the second line, as the MCP settings do while a client is connected.
+    private sealed class RenewingReader : StringReader
     {
-        private readonly BridgeDiscovery _discovery;
-        private readonly McpRpc _rpc;
+        private int _lines;
 
-        public RpcController(IMcpHost host, BridgeDiscovery discovery)
+        public RenewingReader(params string[] lines) : base(string.Join("\n", lines) + "\n") { }
+
+        public override Task<string> ReadLineAsync()
         {
-            _discovery = discovery;
-            _rpc = new McpRpc(host, new Tools());
-        }
-
-        public int Refused { get; private set; }
-
-        public string HttpRequestHandlerId { get; } = "mcp-" + Guid.NewGuid().ToString("N");
-
-        public Task LogRequestError(Exception exception) => Task.CompletedTask;
-
-        [HttpMethod("POST", "/rpc")]
-        public async Task Rpc(HttpRequestArgs args)
-        {
-            var body = args.Request.GetContentBody();
-            var token = args.Request.Headers.FirstOrDefault(h => string.Equals(h.Name, "X-Token", StringComparison.OrdinalIgnoreCase))?.Value;
-            if (!_discovery.IsAuthorized(token))
-            {
-                Refused++;
-                args.Response.WriteString(McpEnvelope.Fail("UNAUTHORIZED", null).ToString(), "application/json");
-                return;
-            }
-            var answer = await _rpc.Handle(body);
-            if (body.Contains("tools/call"))
-            {
-                _discovery.RotateToken();
-                _discovery.WriteDiscoveryFile(HttpServer.Port.Value, HttpServer.Url, HttpRequestHandlerId, null);
-            }
-            args.Response.WriteString(answer ?? string.Empty, "application/json");
+            if (++_lines == 2) McpBridgeHelper.RenewToken();
+            return base.ReadLineAsync();
         }
     }
 }
