@@ -10,6 +10,7 @@ using Quartz;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -87,15 +88,21 @@ namespace Common.Tests
         public async Task Push_ReachesNotificationHandlerAndSubscriber()
         {
             TestTriggerHandler.Received = new TaskCompletionSource<int>();
-            var subscriber = new object();
-            var hub = new TaskCompletionSource<int>();
-            await _triggers.Subscribe<TestTrigger>(subscriber, t => hub.TrySetResult(t.Value));
+            var first = new object();
+            var second = new object();
+            var thread = Thread.CurrentThread.ManagedThreadId;
+            var calls = new List<string>();
+            await _triggers.Subscribe<TestTrigger>(first, t => calls.Add($"first {t.Value} {Thread.CurrentThread.ManagedThreadId == thread}"));
+            await _triggers.Subscribe<TestTrigger>(second, t => calls.Add($"second {t.Value} {Thread.CurrentThread.ManagedThreadId == thread}"));
 
-            await _triggers.Push(new TestTrigger { Value = 7 });
+            var push = _triggers.Push(new TestTrigger { Value = 7 });
 
+            // Hub subscribers run on the publishing thread, in subscription order, before Push returns.
+            Assert.Equal(new[] { "first 7 True", "second 7 True" }, calls);
+            await push;
             Assert.Equal(7, await TestTriggerHandler.Received.Task.Within());
-            Assert.Equal(7, await hub.Task.Within());
-            _triggers.UnsubscribeFromAll(subscriber);
+            _triggers.UnsubscribeFromAll(first);
+            _triggers.UnsubscribeFromAll(second);
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace Notes.Tests
             lock (Pushed) Pushed.Add(trigger);
         }
 
-        /// <summary>Waits for the hub, which delivers without being awaited.</summary>
+        /// <summary>The trigger the hub delivered that matches, waiting up to five seconds for it.</summary>
         public T WaitFor<T>(Func<T, bool> match)
         {
             for (var i = 0; i < 100; i++)

@@ -22,7 +22,8 @@ public sealed class MainApplication : Application
         System.AppDomain.CurrentDomain.UnhandledException += (_, args) => CrashReporter.ReportCrash((System.Exception)args.ExceptionObject, "AppDomain");
         TaskScheduler.UnobservedTaskException += (_, args) =>
         {
-            CrashReporter.ReportCrash(args.Exception, "Task");
+            // A failed background task that nobody awaited is logged, not shown as a crash.
+            ErrorLogger.LogFatal("Task", args.Exception);
             args.SetObserved();
         };
         AppLauncher.Launch(BrowseVerb.Parse(e.Args));

@@ -33,20 +33,19 @@ namespace PubSub
                 return _handlers.Any(h => h.Sender.Target == subscriber && h.Type == typeof(T) && h.Action.Equals(handler));
         }
 
-        // Subscribers are held weakly, so handlers of collected subscribers are dropped here.
+        // Subscribers are held weakly, so handlers of collected subscribers are dropped here. Each handler
+        // runs on the publishing thread, in subscription order, before this returns.
         public Task PublishAsync<T>(T data)
         {
-            return Task.Run(() =>
+            List<Handler> handlers;
+            lock (_locker)
             {
-                List<Handler> handlers;
-                lock (_locker)
-                {
-                    _handlers.RemoveAll(h => !h.Sender.IsAlive);
-                    handlers = _handlers.Where(h => h.Type.IsAssignableFrom(typeof(T))).ToList();
-                }
-                foreach (var h in handlers)
-                    ((Action<T>)h.Action)(data);
-            });
+                _handlers.RemoveAll(h => !h.Sender.IsAlive);
+                handlers = _handlers.Where(h => h.Type.IsAssignableFrom(typeof(T))).ToList();
+            }
+            foreach (var h in handlers)
+                ((Action<T>)h.Action)(data);
+            return Task.CompletedTask;
         }
 
         public void Unsubscribe<T>(object subscriber, Action<T> handler = null)

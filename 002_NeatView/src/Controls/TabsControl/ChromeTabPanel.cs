@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace NeatView.Controls.TabsControl
 {
@@ -19,6 +20,17 @@ namespace NeatView.Controls.TabsControl
         {
             UpdateSeparators();
             return base.ArrangeOverride(arrangeSize);
+        }
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            // A left click on a tab pill selects that tab; the close button handles its own click.
+            if (ItemsControl.GetItemsOwner(this) is ChromeTabControl tabControl
+                && ItemsControl.ContainerFromElement(tabControl, e.OriginalSource as DependencyObject) is ChromeTabItem tab)
+            {
+                tabControl.ChangeSelectedItem(tab);
+            }
         }
 
         public void UpdateSeparators()
