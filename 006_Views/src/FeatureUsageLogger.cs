@@ -1,41 +1,24 @@
-using System;
-using System.Globalization;
-using System.IO;
-
 /// <summary>
-/// Notes which features were used in the app's usage log, and builds the payload sent with user
-/// feedback.
+/// Builds the payload sent with user feedback.
 /// </summary>
 internal sealed class FeatureUsageLogger
 {
     public static FeatureUsageLogger Instance { get; } = new FeatureUsageLogger();
-
-    private readonly object _lock = new object();
 
     private FeatureUsageLogger()
     {
     }
 
     /// <summary>
-    /// Records that feedback was sent (its length, not its text) and returns the ratings to send
-    /// with it; the rating dialog asks for none, so each is left unset.
+    /// The ratings to send with the feedback text: the stars given in the rating dialog, null
+    /// where none was given.
     /// </summary>
-    public FeedbackPayload LogUserFeedback(string text)
+    public FeedbackPayload LogUserFeedback(string text, int design, int performance, int functionality)
     {
-        try
-        {
-            var line = string.Format(CultureInfo.InvariantCulture, "{0:o}\tfeedback\t{1}{2}", DateTime.UtcNow, (text ?? string.Empty).Length, Environment.NewLine);
-            lock (_lock)
-            {
-                File.AppendAllText(Path.Combine(DirectoryConfigurationProvider.GetLogsDir(), "Usage.txt"), line);
-            }
-        }
-        catch
-        {
-        }
-
-        return new FeedbackPayload(null, null, null);
+        return new FeedbackPayload(Stars(design), Stars(performance), Stars(functionality));
     }
+
+    private static int? Stars(int rating) => rating > 0 ? rating : null;
 }
 
 /// <summary>

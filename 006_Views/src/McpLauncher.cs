@@ -117,7 +117,7 @@ internal static class McpLauncher
     {
         try
         {
-            return !string.IsNullOrWhiteSpace(answer) && JToken.Parse(answer) is JObject o && (string)o["error"] == "UNAUTHORIZED";
+            return !string.IsNullOrWhiteSpace(answer) && JToken.Parse(answer) is JObject o && o["error"] is JValue e && (e.Value as string) == "UNAUTHORIZED";
         }
         catch (JsonException)
         {

@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ixvanix.App.Services;
 using Ixvanix.Common;
+using Ixvanix.Models.Settings;
 using MediatR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -34,8 +35,14 @@ internal sealed class
         await ScheduledJobs.RegisterJobs(_schedulerService);
         await ScheduledJobs.StartJobs(_schedulerService);
         // The update check is started but not awaited, so Handle returns once the jobs are
-        // started. Errors from the check never reach the caller.
-        Task.Run(_updateService.CheckForUpdates);
+        // started. Errors from the check never reach the caller. A newer version found is
+        // applied at once when updates install automatically.
+        Task.Run(async () =>
+        {
+            await _updateService.CheckForUpdates();
+            if (_settingService.GetSettings<SettingsCommon>().AutoUpdates && _updateService.NewUpdateVersion != null)
+                await _updateService.Update();
+        });
 
         return await Task.FromResult(Unit.Value);
     }

@@ -43,6 +43,11 @@ internal sealed class RatingViewModel : DialogViewModel<RatingDialog>
     }
     public override object Icon => FlatIcon.Get("SmileIcon");
 
+    // The stars given in the dialog, 0 while none is given.
+    public int DesignRating { get; set; }
+    public int PerformanceRating { get; set; }
+    public int FunctionalityRating { get; set; }
+
     protected override ICommand EscCommand => CloseCommand;
     public RelayCommand SendCommand => _sendCommand;
 
@@ -76,7 +81,7 @@ internal sealed class RatingViewModel : DialogViewModel<RatingDialog>
         FeedbackPayload payload = null;
         // payload is dereferenced right after, so this call must have finished and produced a
         // value by then.
-        GuiUtils.Invoke(() => payload = FeatureUsageLogger.Instance.LogUserFeedback(Feedback), true);
+        GuiUtils.Invoke(() => payload = FeatureUsageLogger.Instance.LogUserFeedback(Feedback, DesignRating, PerformanceRating, FunctionalityRating), true);
         await UserFeedbackRequestsService.SendFeedback(Feedback, payload.tt(), payload.tv(), payload.tu());
     }
 

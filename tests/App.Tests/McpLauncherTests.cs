@@ -111,13 +111,16 @@ public class McpLauncherTests : IDisposable
         var answers = await Run(new RenewingReader(
             "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"protocolVersion\":\"2024-11-05\"}}",
             "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/list\"}",
-            "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}"));
+            "{\"jsonrpc\":\"2.0\",\"method\":\"notifications/initialized\"}",
+            "{\"jsonrpc\":\"2.0\",\"id\":3,\"method\":\"resources/list\"}"));
 
         // The app answered (its version, not the launcher's), also after the token was renewed under the launcher.
         Assert.NotEqual(old, McpBridgeHelper.GetToken());
-        Assert.Equal(2, answers.Length);
+        Assert.Equal(3, answers.Length);
         Assert.Equal("9.9.9", (string)answers[0]["result"]["serverInfo"]["version"]);
         Assert.Contains(answers[1]["result"]["tools"], t => (string)t["name"] == "belrator_write_note");
+        // The app's JSON-RPC error comes through as the app sent it.
+        Assert.Equal((-32601, "Method not found: resources/list"), ((int)answers[2]["error"]["code"], (string)answers[2]["error"]["message"]));
     }
 
     private sealed class Host : IMcpHost

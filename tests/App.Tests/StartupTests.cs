@@ -40,7 +40,7 @@ public class StartupTests
 
     private static readonly FieldInfo ContainerField = typeof(ContainerService).GetField("_container", BindingFlags.NonPublic | BindingFlags.Static);
 
-    private static IContainer BuildContainer(Log log)
+    private static IContainer BuildContainer(Log log, Action<ContainerBuilder> replace = null)
     {
         // What ContainerService.Initialize registers, without its GetExportedTypes scan (it throws on Mono for Belrator).
         var builder = new ContainerBuilder();
@@ -54,6 +54,7 @@ public class StartupTests
         builder.RegisterType<StartupSyncJob>().AsSelf();
         foreach (var name in new[] { "RegisterScheduler", "RegisterMediator" })
             typeof(ContainerService).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { builder });
+        replace?.Invoke(builder);
         var container = builder.Build();
         // SchedulerService.Start builds its job listeners up from ContainerService's container, as in the app.
         ContainerField.SetValue(null, container);
@@ -70,14 +71,10 @@ public class StartupTests
     public async Task StartupAndShutdownRequestsRunInTheirOrderThroughTheirHandlers()
     {
         var updates = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "updates-" + Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(updates, "RELEASES"), new string('a', 40) + " Belrator-999.0.0-full.nupkg 1");
         var previousUrl = Environment.GetEnvironmentVariable("BELRATOR_SERVER_URL");
         Environment.SetEnvironmentVariable("BELRATOR_SERVER_URL", new Uri(updates).AbsoluteUri);
         var log = new Log();
         var container = BuildContainer(log);
-        var triggers = container.Resolve<ITriggerService>();
-        var update = new TaskCompletionSource<NotificationMessage>();
-        await triggers.Subscribe<NotificationMessage>(this, m => update.TrySetResult(m));
         try
         {
             container.Resolve<ISettingService>().GetSettings<SettingsCommon>().TimeZone = "Test/Zone";
@@ -99,12 +96,10 @@ public class StartupTests
                 Assert.Contains(log.Entries, e => e.Category == typeof(ModulesLifetimeService).FullName && e.Message.StartsWith("App initialization InitializeSettingsRequest"));
             // The start-up job ran through the scheduler and set the chosen time zone (its w32time sync is Windows-only and logs on Mono).
             await Until(() => DateTimeZone.TimeZoneId == "Test/Zone");
-            // The update check starts 5 s later. AppUpdater and the Squirrel stand-in take the running version from the entry
-            // assembly, which the Mono test host lacks: there the check fails and is logged; else it finds the local release.
-            if (Assembly.GetEntryAssembly() == null)
-                await Until(() => log.Entries.Any(e => e.Category == typeof(AppUpdater).FullName && e.Message.StartsWith("Update module. Check updates")));
-            else
-                await Until(() => update.Task.IsCompleted && update.Task.Result.GetMessage() == "999.0.0");
+            // The update check starts 5 s later, against the empty local folder: it fails and is logged. (A served release
+            // can't be found here: AppUpdater and the Squirrel stand-in take the running version from the entry assembly,
+            // which is null in the test host's AppDomain.)
+            await Until(() => log.Entries.Any(e => e.Category == typeof(AppUpdater).FullName && e.Message.StartsWith("Update module. Check updates")));
             // ImageCacheWarmupHandler's background HttpServerStartup.InitializeAsync cannot run on Mono: AutomationTools.RegisterResolver
             // touches NeatView's WPF automation types, so it faults (unobserved) before the server starts.
             Assert.Equal(container.Resolve<IConfiguration>()["ImageTempDir"], CachedImage.ImageCacheFolder);
@@ -129,11 +124,45 @@ public class StartupTests
         }
         finally
         {
-            triggers.UnsubscribeFromAll(this);
             Environment.SetEnvironmentVariable("BELRATOR_SERVER_URL", previousUrl);
             await container.Resolve<ISchedulerService>().Stop();
             ContainerField.SetValue(null, null);
             Directory.Delete(updates, true);
+        }
+    }
+
+    private sealed class Updates : IUpdateService
+    {
+        public readonly TaskCompletionSource<bool> Checked = new(), Applied = new();
+        public bool IsUpdateInProgress => false;
+        public bool IsNewVersionApplied => false;
+        public int Progress => 0;
+        public string NewUpdateVersion { get; set; }
+        public Task CheckForUpdates() { Checked.TrySetResult(true); return Task.CompletedTask; }
+        public Task Update() { Applied.TrySetResult(true); return Task.CompletedTask; }
+    }
+
+    [Fact]
+    public async Task UpdateCheckAppliesANewerVersionOnlyWhenUpdatesInstallAutomatically()
+    {
+        foreach (var (auto, found, applied) in new[] { (false, "999.0.0", false), (true, null, false), (true, "999.0.0", true) })
+        {
+            var updates = new Updates { NewUpdateVersion = found };
+            var container = BuildContainer(new Log(), b => b.RegisterInstance<IUpdateService>(updates));
+            try
+            {
+                container.Resolve<ISettingService>().GetSettings<SettingsCommon>().AutoUpdates = auto;
+
+                await container.Resolve<IMediator>().Send(new InitializeServiceRequest());
+
+                await Until(() => updates.Checked.Task.IsCompleted);
+                Assert.Equal(applied, await Task.WhenAny(updates.Applied.Task, Task.Delay(1000)) == updates.Applied.Task);
+            }
+            finally
+            {
+                await container.Resolve<Quartz.IScheduler>().Shutdown();
+                ContainerField.SetValue(null, null);
+            }
         }
     }
 }

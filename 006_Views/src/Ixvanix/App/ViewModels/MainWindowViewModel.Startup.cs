@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using Ixvanix.Models.Settings;
 using Ixvanix.Common.Helpers;
 using NeatView.Controls;
 using NeatView.Controls.TabsControl;
@@ -56,6 +59,23 @@ public partial class MainWindowViewModel
     /// </summary>
     private void ApplyProMode()
     {
+    }
+
+    /// <summary>
+    /// After an update, shows once what is new (unless the user turned it off); the running
+    /// version is stored either way, also on a first start.
+    /// </summary>
+    private async Task ShowUpdateDetailsAsync()
+    {
+        var settings = SettingsService.GetSettings<SettingsCommon>();
+        var version = AppInfoService.Version;
+        if (settings.LastUsedVersion != null && settings.LastUsedVersion != version && settings.ShowUpdateDetails)
+        {
+            var model = new UpdateDetailsViewModel(AppServer.Url("https://app.example/release-notes")).BuildUp(false);
+            await GetDialogsOverlay().ShowDialog(DialogsUtil.AsTitleDialog(model, false), false, null, true, false, new Thickness());
+        }
+
+        settings.LastUsedVersion = version;
     }
 
     /// <summary>

@@ -363,6 +363,8 @@ public partial class MainWindowViewModel : TabbedWindowViewModel, IBuildUpInitia
                 }
             }
 
+            await ShowUpdateDetailsAsync();
+
             // A path that arrived by window message before initialization finished takes
             // precedence. The command-line path is used only when nothing else is pending.
             if (pendingFilePath == null)
