@@ -13,6 +13,9 @@ public static class HotKeys
         new HotKeyDefinition("Nav.GlobalSearch", "Search notes", "Navigation", true, "Ctrl+Shift+F"),
         new HotKeyDefinition("Nav.OpenSettings", "Open settings", "Navigation", true, "Ctrl+,"),
         new HotKeyDefinition("Window.FullScreen", "Full screen", "Window", true, "F11"),
+        new HotKeyDefinition("Notes.New", "New note", "Notes", true, "Ctrl+N"),
+        new HotKeyDefinition("Notes.Find", "Find in note", "Notes", true, "Ctrl+F"),
+        new HotKeyDefinition("Notes.Rename", "Rename note", "Notes", true, "F2"),
     };
 
     /// <summary>The action with the given id, ignoring case; null when there is none.</summary>
