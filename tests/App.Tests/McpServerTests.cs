@@ -30,9 +30,9 @@ internal sealed class TestAppInfo : IAppInfoService
 
 /// <summary>
 /// The real McpHttpController on the NetVerge server over the real notes module. Mono lacks PresentationFramework, which
-/// McpBridge.RunOnDispatcherAsync (every tools/call through EmbeddedToolSet; read, write, append), NotesPageViewModel
-/// (status) and McpToolCatalog's cached-lambda class (list, search) need: of those only the refusals that come before the
-/// tool runs are tested here.
+/// McpBridge.RunOnDispatcherAsync (every tool call of /rpc and the REST routes, through EmbeddedToolSet; read, write,
+/// append), NotesPageViewModel (status) and McpToolCatalog's cached-lambda class (list, search) need: over HTTP only what
+/// runs before any tool is tested, and the tools through McpToolCatalog.DispatchToolAsync, which both routes serve.
 /// </summary>
 public sealed class McpServerTests : IDisposable
 {
@@ -94,9 +94,8 @@ public sealed class McpServerTests : IDisposable
         }
     }
 
-    private async Task<JObject> Get(string route) => JObject.Parse(await Send("GET", route, null, McpBridgeHelper.GetToken()));
-
-    private async Task<JObject> Post(string route, JObject body) => JObject.Parse(await Send("POST", route, body.ToString(), McpBridgeHelper.GetToken()));
+    // The catalogue that both /rpc and the REST routes run on the UI dispatcher.
+    private static Task<JObject> Tool(string name, JObject arguments = null) => McpToolCatalog.DispatchToolAsync(name, arguments ?? new JObject());
 
     private async Task<JObject> Rpc(string message, string token = null) => JObject.Parse(await Send("POST", "/rpc", message, token ?? McpBridgeHelper.GetToken()));
 
@@ -121,25 +120,25 @@ public sealed class McpServerTests : IDisposable
     }
 
     [Fact]
-    public async Task RestRoutesRunTheNotesTools()
+    public async Task NotesToolsCreateRenameAndStar()
     {
-        var created = await Post("/notes/create", new JObject { ["name"] = "Plan", ["category"] = "Work" });
+        var created = await Tool("belrator_create_note", new JObject { ["name"] = "Plan", ["category"] = "Work" });
         Assert.True((bool)created["ok"]);
         Assert.False((bool)created["opened"]);
         var id = (string)created["id"];
-        Assert.Equal("INVALID_ARGUMENT", (string)(await Post("/notes/create", new JObject()))["error"]);
+        Assert.Equal("INVALID_ARGUMENT", (string)(await Tool("belrator_create_note", new JObject()))["error"]);
 
         // Renaming without a category keeps the note's one.
-        var renamed = await Post("/notes/rename", new JObject { ["id"] = id, ["name"] = "Plan B" });
+        var renamed = await Tool("belrator_rename_note", new JObject { ["id"] = id, ["name"] = "Plan B" });
         Assert.Equal("Work", (string)renamed["category"]);
-        Assert.Equal("NOT_FOUND", (string)(await Post("/notes/rename", new JObject { ["id"] = "nope", ["name"] = "X" }))["error"]);
+        Assert.Equal("NOT_FOUND", (string)(await Tool("belrator_rename_note", new JObject { ["id"] = "nope", ["name"] = "X" }))["error"]);
 
         // Starring sets the flag: a second star changes nothing.
-        Assert.True((bool)(await Post("/notes/star", new JObject { ["id"] = id }))["changed"]);
-        Assert.False((bool)(await Post("/notes/star", new JObject { ["id"] = id, ["starred"] = true }))["changed"]);
+        Assert.True((bool)(await Tool("belrator_star_note", new JObject { ["id"] = id }))["changed"]);
+        Assert.False((bool)(await Tool("belrator_star_note", new JObject { ["id"] = id, ["starred"] = true }))["changed"]);
         var note = (await _container.Resolve<INotesRequestsService>().GetAll()).Single(n => n.Id == id);
         Assert.Equal(("Plan B", "Work", true), (note.Name, note.Category, note.IsStarred));
-        Assert.Equal("ENCRYPTION_OFF", (string)(await Post("/lock", new JObject()))["error"]);
+        Assert.Equal("ENCRYPTION_OFF", (string)(await Tool("belrator_lock"))["error"]);
     }
 
     [Fact]
@@ -173,32 +172,32 @@ public sealed class McpServerTests : IDisposable
     [Fact]
     public async Task WriteToolsRefuseWhileWritesAreOffAndNoteToolsAnswerLockedWhileLocked()
     {
-        var id = (string)(await Post("/notes/create", new JObject { ["name"] = "Plan" }))["id"];
+        var id = (string)(await Tool("belrator_create_note", new JObject { ["name"] = "Plan" }))["id"];
 
         Mcp.WriteEnabled = false;
-        foreach (var route in new[] { "/notes/create", "/notes/rename", "/notes/star", "/notes/append", "/notes/write" })
-            Assert.Equal("WRITE_DISABLED", (string)(await Post(route, new JObject { ["id"] = id, ["name"] = "X", ["text"] = "x", ["content"] = "x" }))["error"]);
+        foreach (var tool in new[] { "belrator_create_note", "belrator_rename_note", "belrator_star_note", "belrator_append_note", "belrator_write_note" })
+            Assert.Equal("WRITE_DISABLED", (string)(await Tool(tool, new JObject { ["id"] = id, ["name"] = "X", ["text"] = "x", ["content"] = "x" }))["error"]);
         Assert.Single(await _container.Resolve<INotesRequestsService>().GetAll());
 
         // Lock pushes the trigger the lock hotkey pushes.
         await Vault.SetEncryptionPassword("pw", Convert.ToBase64String(new byte[32]), "verifier");
         var locked = new TaskCompletionSource<bool>();
         await _container.Resolve<ITriggerService>().Subscribe<AppNotification>(this, _ => locked.TrySetResult(true));
-        Assert.True((bool)(await Post("/lock", new JObject()))["locked"]);
+        Assert.True((bool)(await Tool("belrator_lock"))["locked"]);
         Assert.Same(locked.Task, await Task.WhenAny(locked.Task, Task.Delay(5000)));
         _container.Resolve<ITriggerService>().UnsubscribeFromAll(this);
         await Vault.Lock();
 
-        foreach (var route in new[] { "/notes", "/notes/" + id, "/search?q=plan", "/tabs" })
-            Assert.Equal("LOCKED", (string)(await Get(route))["error"]);
+        foreach (var tool in new[] { "belrator_list_notes", "belrator_read_note", "belrator_search_notes", "belrator_tabs" })
+            Assert.Equal("LOCKED", (string)(await Tool(tool, new JObject { ["id"] = id, ["query"] = "plan" }))["error"]);
         // The write switch is checked first.
-        Assert.Equal("WRITE_DISABLED", (string)(await Post("/notes/append", new JObject { ["id"] = id, ["text"] = "x" }))["error"]);
+        Assert.Equal("WRITE_DISABLED", (string)(await Tool("belrator_append_note", new JObject { ["id"] = id, ["text"] = "x" }))["error"]);
         Mcp.WriteEnabled = true;
-        Assert.Equal("LOCKED", (string)(await Post("/notes/append", new JObject { ["id"] = id, ["text"] = "x" }))["error"]);
+        Assert.Equal("LOCKED", (string)(await Tool("belrator_append_note", new JObject { ["id"] = id, ["text"] = "x" }))["error"]);
 
         Assert.True(await Vault.Unlock("pw"));
-        Assert.True((bool)(await Post("/notes/star", new JObject { ["id"] = id }))["ok"]);
+        Assert.True((bool)(await Tool("belrator_star_note", new JObject { ["id"] = id }))["ok"]);
         Mcp.Enabled = false;
-        Assert.Equal("MCP_DISABLED", (string)(await Get("/notes"))["error"]);
+        Assert.Equal("MCP_DISABLED", (string)(await Tool("belrator_list_notes"))["error"]);
     }
 }

@@ -90,10 +90,13 @@ namespace Common.Tests
             TestTriggerHandler.Received = new TaskCompletionSource<int>();
             var first = new object();
             var second = new object();
+            var failing = new object();
             var thread = Thread.CurrentThread.ManagedThreadId;
             var calls = new List<string>();
             await _triggers.Subscribe<TestTrigger>(first, t => calls.Add($"first {t.Value} {Thread.CurrentThread.ManagedThreadId == thread}"));
             await _triggers.Subscribe<TestTrigger>(second, t => calls.Add($"second {t.Value} {Thread.CurrentThread.ManagedThreadId == thread}"));
+            // A subscriber's exception stays in the hub's task, which Push does not await.
+            await _triggers.Subscribe<TestTrigger>(failing, t => throw new InvalidOperationException());
 
             var push = _triggers.Push(new TestTrigger { Value = 7 });
 
@@ -103,6 +106,7 @@ namespace Common.Tests
             Assert.Equal(7, await TestTriggerHandler.Received.Task.Within());
             _triggers.UnsubscribeFromAll(first);
             _triggers.UnsubscribeFromAll(second);
+            _triggers.UnsubscribeFromAll(failing);
         }
 
         [Fact]

@@ -34,7 +34,8 @@ namespace PubSub
         }
 
         // Subscribers are held weakly, so handlers of collected subscribers are dropped here. Each handler
-        // runs on the publishing thread, in subscription order, before this returns.
+        // runs on the publishing thread, in subscription order, before this returns. A handler's exception
+        // ends the returned task, and the handlers after it don't run.
         public Task PublishAsync<T>(T data)
         {
             List<Handler> handlers;
@@ -43,8 +44,15 @@ namespace PubSub
                 _handlers.RemoveAll(h => !h.Sender.IsAlive);
                 handlers = _handlers.Where(h => h.Type.IsAssignableFrom(typeof(T))).ToList();
             }
-            foreach (var h in handlers)
-                ((Action<T>)h.Action)(data);
+            try
+            {
+                foreach (var h in handlers)
+                    ((Action<T>)h.Action)(data);
+            }
+            catch (Exception e)
+            {
+                return Task.FromException(e);
+            }
             return Task.CompletedTask;
         }
 

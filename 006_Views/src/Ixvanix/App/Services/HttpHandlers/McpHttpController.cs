@@ -167,7 +167,7 @@ internal class McpHttpController : IHttpController
     }
 
     /// <summary>
-    /// A REST-shaped route: run one tool of the shared tool-set directly and write
+    /// A REST-shaped route: run one tool of the shared tool-set, as /rpc does, and write
     /// the result as JSON. Unauthorized requests are turned away first.
     /// </summary>
     private static async Task Rest(HttpRequestArgs args, string tool, JObject arguments)
@@ -184,7 +184,7 @@ internal class McpHttpController : IHttpController
         {
             // The tool name is passed as given; the tool itself decides what a missing or null
             // argument means.
-            var result = await McpToolCatalog.DispatchToolAsync(tool, arguments);
+            var result = await EmbeddedToolSet.Instance.CallToolAsync(tool, arguments);
             McpBridgeHelper.WriteJson(args, result.ToString(Formatting.Indented));
         }
         catch (System.Exception exception)
