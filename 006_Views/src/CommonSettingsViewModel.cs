@@ -187,7 +187,7 @@ internal partial class CommonSettingsViewModel : DialogViewModel<CommonSettingsV
             // Settings are reset before the relaunch is scheduled, so the restarted app starts
             // from reset data.
             await UpdateManager.RestartAppWhenExited();
-            Application.Current.MainWindow?.Close();
+            (Application.Current.MainWindow?.DataContext as TabbedWindowViewModel)?.Close();
         }
         catch (Exception e)
         {

@@ -215,8 +215,10 @@ public partial class DropdownMainMenu : UserControl
     private void OnMenuItemClick(object sender, RoutedEventArgs e)
     {
         var button = (Button)sender;
+        // Read before Close, which empties the flyout's list and disconnects its rows.
+        var menuItem = button.DataContext as global::NeatView.Misc.MenuItem;
         // Items with children open a flyout; any other item closes the menu and runs its command.
-        if (button.DataContext is global::NeatView.Misc.MenuItem menuItem && menuItem.HasItems)
+        if (menuItem?.HasItems == true)
         {
             ToggleFlyout(button, menuItem.Items, null);
         }
@@ -224,9 +226,9 @@ public partial class DropdownMainMenu : UserControl
         {
             Close();
             // The item's own command runs once the menu has closed.
-            if (button.DataContext is global::NeatView.Misc.MenuItem item && item.Command?.CanExecute(item.CommandParameter) == true)
+            if (menuItem?.Command?.CanExecute(menuItem.CommandParameter) == true)
             {
-                item.Command.Execute(item.CommandParameter);
+                menuItem.Command.Execute(menuItem.CommandParameter);
             }
         }
     }
