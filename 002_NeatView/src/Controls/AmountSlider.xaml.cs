@@ -15,17 +15,17 @@ namespace NeatView.Controls
     readonly List<Button> _buttons;
 
     public static readonly DependencyProperty ValueProperty =
-        DependencyProperty.Register("Value", typeof(decimal), typeof(AmountSlider), new PropertyMetadata(0m, OnValuePropertyChanged));
+        DependencyProperty.Register("Value", typeof(double), typeof(AmountSlider), new PropertyMetadata(0.0, OnValuePropertyChanged));
 
     public decimal Value
     {
-      get { return (decimal)GetValue(ValueProperty); }
-      set { SetValue(ValueProperty, value); }
+      get { return (decimal)(double)GetValue(ValueProperty); }
+      set { SetValue(ValueProperty, (double)value); }
     }
 
     static void OnValuePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-      (d as AmountSlider).Slider.Value = (double)(decimal)e.NewValue;
+      (d as AmountSlider).Slider.Value = (double)e.NewValue;
     }
 
     /// <summary>
