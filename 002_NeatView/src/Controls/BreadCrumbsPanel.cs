@@ -17,8 +17,10 @@ namespace NeatView.Controls
     public void BuildPath(string path)
     {
       // /my/sample/path/
-      path = path.TrimStart('/').TrimEnd('/');
+      path = path?.TrimStart('/').TrimEnd('/');
       Children.Clear();
+      if (path == null)
+        return;
       string[] pathItems = path.Split('/');
       for (int index = 0; index < pathItems.Length; index++)
       {
