@@ -293,7 +293,7 @@ public class CustomChromeWindow : System.Windows.Window
     {
         // Screen coordinates are packed as signed 16-bit values; the casts keep negative values on
         // monitors left of or above the primary.
-        var point = new Point((short)(lparam.ToInt32() & 0xFFFF), (short)(lparam.ToInt32() >> 16 & 0xFFFF));
+        var point = new Point((short)(lparam.ToInt64() & 0xFFFF), (short)(lparam.ToInt64() >> 16 & 0xFFFF));
         var buttonTopLeft = button.PointToScreen(new Point());
 
         // Actual size is in device-independent units while the point is in physical pixels, hence
