@@ -244,7 +244,7 @@ namespace NeatView.Controls
                {
                   // Tab moves focus only when every typed part was valid. Otherwise it is handled
                   // so focus stays and the underlined entry can be seen.
-                  e.Handled = this.CommitTypedText();
+                  e.Handled = !this.CommitTypedText();
                }
                break;
 
