@@ -124,7 +124,11 @@ public class EnhancedTreeView : TreeView
 
 			// No context menu if empty
 			if (itemList == null || !itemList.Any())
+			{
+				if (treeViewItem.Template?.FindName("Container", treeViewItem) is Grid emptyGrid)
+					emptyGrid.ContextMenu = null;
 				return;
+			}
 
 			var cm = new ContextMenu();
 
