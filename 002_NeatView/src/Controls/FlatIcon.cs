@@ -81,13 +81,17 @@ public class FlatIcon : ContentControl
 
 	/// <summary>
 	/// Searches the merged dictionaries from last to first, matching WPF's rule that a later merged
-	/// dictionary wins; returns the deepest dictionary that holds the key.
+	/// dictionary wins; a key held directly by a dictionary wins over its merged dictionaries.
 	/// </summary>
 	private static ResourceDictionary FindOwner(ResourceDictionary dictionary, object key)
 	{
 		// Contains also looks through merged dictionaries, so a miss here prunes the whole branch.
 		if (dictionary == null || !dictionary.Contains(key))
 			return null;
+
+		// Keys lists only the entries defined directly in this dictionary.
+		if (dictionary.Keys.Cast<object>().Contains(key))
+			return dictionary;
 
 		var mergedDictionaries = dictionary.MergedDictionaries;
 		for (var index = mergedDictionaries.Count - 1; index >= 0; index--)
@@ -172,9 +176,9 @@ public class FlatIcon : ContentControl
 		{
 			foreach (var shape in canvas.Children.OfType<Shape>())
 			{
-				// The old fill is kept in Tag so that ResetColor can restore it; calling this
-				// twice stores the forced brush instead.
-				shape.Tag = shape.Fill;
+				// The old fill and stroke are kept in Tag so that ResetColor can restore them;
+				// calling this twice stores the forced brush instead.
+				shape.Tag = (shape.Fill, shape.Stroke);
 				Paint(shape, brush);
 			}
 		}
@@ -187,7 +191,11 @@ public class FlatIcon : ContentControl
 		{
 			foreach (var shape in canvas.Children.OfType<Shape>())
 			{
-				Paint(shape, shape.Tag as Brush);
+				if (shape.Tag is ValueTuple<Brush, Brush> saved)
+				{
+					shape.Fill = saved.Item1;
+					shape.Stroke = saved.Item2;
+				}
 			}
 		}
 	}
