@@ -45,7 +45,7 @@ namespace NeatView.Controls
 
         public static readonly DependencyProperty IntegerTextProperty = DependencyProperty.Register(
             nameof(IntegerText), typeof(string), typeof(IntegerPicker),
-            new PropertyMetadata("0", OnIntegerTextChanged));
+            new PropertyMetadata("0", OnIntegerTextChanged, CoerceIntegerTextValue));
 
         public string IntegerText
         {
@@ -78,8 +78,8 @@ namespace NeatView.Controls
 
         /// <summary>
         /// Empty text and a lone "-" are kept as partial input, but "-" is only allowed when Min is
-        /// below zero. Text that does not parse or lies outside Min..Max is rejected by returning
-        /// the current text.
+        /// below zero. Text that does not parse is rejected by returning the current text; a number
+        /// outside Min..Max is kept while typing and clamped by UpdateValue and on leaving the field.
         /// </summary>
         private static object CoerceIntegerTextValue(DependencyObject d, object value)
         {
@@ -106,11 +106,6 @@ namespace NeatView.Controls
                 return picker.IntegerText;
             }
 
-            if (intValue < picker.Min || intValue > picker.Max)
-            {
-                return picker.IntegerText;
-            }
-            
             return str;
         }
 
