@@ -24,8 +24,9 @@ namespace NeatView.Controls
       {
          if (d is ListView listView)
          {
-            // Assigning a second command adds the handler again and it would run twice. Clearing
-            // the value to null removes only one subscription.
+            // Any earlier subscription is removed first, so assigning a second command keeps a
+            // single handler and clearing the value to null leaves none.
+            listView.MouseDoubleClick -= OnMouseDoubleClick;
             if (e.NewValue is ICommand)
             {
                listView.MouseDoubleClick += OnMouseDoubleClick;
