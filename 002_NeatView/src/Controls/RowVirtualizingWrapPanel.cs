@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -211,7 +212,7 @@ namespace NeatView.Controls
         {
             if (_itemsControl == null)
             {
-                return availableSize;
+                return new Size(double.IsInfinity(availableSize.Width) ? 0 : availableSize.Width, double.IsInfinity(availableSize.Height) ? 0 : availableSize.Height);
             }
 
             _isInMeasure = true;
@@ -360,6 +361,25 @@ namespace NeatView.Controls
         protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args)
         {
             base.OnItemsChanged(sender, args);
+            switch (args.Action)
+            {
+                case NotifyCollectionChangedAction.Remove:
+                case NotifyCollectionChangedAction.Replace:
+                    if (args.ItemUICount > 0)
+                    {
+                        RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                    }
+                    break;
+                case NotifyCollectionChangedAction.Move:
+                    if (args.ItemUICount > 0)
+                    {
+                        RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                    }
+                    break;
+                case NotifyCollectionChangedAction.Reset:
+                    RemoveInternalChildRange(0, InternalChildren.Count);
+                    break;
+            }
             InvalidateMeasure();
         }
 
