@@ -27,6 +27,11 @@ namespace NeatView.Extent
         /// </summary>
         private static readonly Dictionary<Button, ContextMenu> _activeMenus = new Dictionary<Button, ContextMenu>();
 
+        private static readonly Dictionary<Button, object> _originalIcons = new Dictionary<Button, object>();
+        private static readonly Dictionary<Button, object> _iconSwapTokens = new Dictionary<Button, object>();
+        private static readonly Dictionary<Button, object> _originalContents = new Dictionary<Button, object>();
+        private static readonly Dictionary<Button, object> _contentSwapTokens = new Dictionary<Button, object>();
+
         public static readonly DependencyProperty HotKeyTextProperty =
             DependencyProperty.RegisterAttached("HotKeyText", typeof(string), typeof(ButtonExtensions),
                 new PropertyMetadata(null));
@@ -616,8 +621,19 @@ namespace NeatView.Extent
                 newIcon.Color = new SolidColorBrush(converted);
             }
 
+            if (_originalIcons.TryGetValue(button, out var savedIcon))
+                originalIcon = savedIcon;
+            else
+                _originalIcons[button] = originalIcon;
+            var token = new object();
+            _iconSwapTokens[button] = token;
+
             SetImage(button, newIcon);
             await Task.Delay(durationMs);
+            if (!_iconSwapTokens.TryGetValue(button, out var latest) || latest != token)
+                return;
+            _iconSwapTokens.Remove(button);
+            _originalIcons.Remove(button);
             SetImage(button, originalIcon);
             // Clearing the local value hands width back to layout or style, not to a fixed number.
             button.SetValue(FrameworkElement.WidthProperty, DependencyProperty.UnsetValue);
@@ -642,6 +658,13 @@ namespace NeatView.Extent
                 button.Width = button.ActualWidth;
             }
 
+            if (_originalContents.TryGetValue(button, out var savedContent))
+                originalContent = savedContent;
+            else
+                _originalContents[button] = originalContent;
+            var token = new object();
+            _contentSwapTokens[button] = token;
+
             button.Content = temporaryContent;
             try
             {
@@ -649,10 +672,15 @@ namespace NeatView.Extent
             }
             finally
             {
-                button.Content = originalContent;
-                if (preserveWidth)
+                if (_contentSwapTokens.TryGetValue(button, out var latest) && latest == token)
                 {
-                    button.SetValue(FrameworkElement.WidthProperty, DependencyProperty.UnsetValue);
+                    _contentSwapTokens.Remove(button);
+                    _originalContents.Remove(button);
+                    button.Content = originalContent;
+                    if (preserveWidth)
+                    {
+                        button.SetValue(FrameworkElement.WidthProperty, DependencyProperty.UnsetValue);
+                    }
                 }
             }
         }
