@@ -30,6 +30,7 @@ public static class GridExtensions
         {
             if (e.NewValue != null)
             {
+                uiElement.PreviewMouseLeftButtonDown -= OnMouseLeftButtonDown;
                 uiElement.PreviewMouseLeftButtonDown += OnMouseLeftButtonDown;
             }
             else
