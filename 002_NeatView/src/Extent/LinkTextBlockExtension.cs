@@ -32,7 +32,7 @@ public static class LinkTextBlockExtension
         var link = GetLink(sender as TextBlock);
         // Only absolute, well-formed URIs are opened; relative or malformed text is ignored.
         if (Uri.IsWellFormedUriString(link, UriKind.Absolute))
-            Process.Start(link);
+            Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
     }
 
     public static void SetLink(DependencyObject element, string value)
