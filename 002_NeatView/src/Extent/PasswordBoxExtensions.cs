@@ -43,8 +43,17 @@ namespace NeatView.Extent
                 return;
             }
 
-            // Subscribed on every change, including to false, and never removed; setting the value
-            // again adds duplicate handlers.
+            // Removed first on every change so handlers are never duplicated; added back only
+            // when the value is true.
+            button.PreviewMouseDown -= MouseDown;
+            button.PreviewMouseUp   -= MouseUp;
+            button.LostMouseCapture -= OnLostCapture;
+
+            if (e.NewValue is not true)
+            {
+                return;
+            }
+
             button.PreviewMouseDown += MouseDown;
             button.PreviewMouseUp   += MouseUp;
             // Losing capture, e.g. when focus moves away, hides the text even if MouseUp never
@@ -100,6 +109,11 @@ namespace NeatView.Extent
             }
 
             if (grid.FindName("PART_ContentHost") is not ScrollViewer textBox)
+            {
+                return;
+            }
+
+            if (grid.Children.OfType<TextBlock>().Any(c => c.Name == "RevealedPasswordText"))
             {
                 return;
             }
