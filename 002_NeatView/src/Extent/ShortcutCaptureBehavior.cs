@@ -203,9 +203,9 @@ namespace NeatView.Extent
             // 当从视觉树移除时，清理状态（TabControl 切换时触发）
             if (sender is TextBox textBox)
             {
-                // Unloading turns capture off, which removes every handler; a box that is shown
-                // again stays plain until the property is set once more.
-                SetEnableShortcutCapture(textBox, false);
+                // Unloading only resets the highlight; handlers stay attached so a box that is
+                // shown again keeps capturing.
+                textBox.Background = Brushes.Transparent;
             }
         }
 
