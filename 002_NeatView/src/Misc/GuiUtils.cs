@@ -52,7 +52,7 @@ namespace NeatView.Misc {
 			IEnumerator iter = view.GetEnumerator();
 			if (iter == null) return default(T);
 
-			iter.MoveNext();
+			if (!iter.MoveNext()) return default(T);
 			return (T)iter.Current;
 		}
 
