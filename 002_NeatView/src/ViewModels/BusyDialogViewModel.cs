@@ -28,8 +28,14 @@ namespace NeatView.ViewModels
       // Without a task the dialog stays open until Close or CancelCommand runs.
       if (TaskToWait != null)
       {
-        await TaskToWait;
-        await Close();
+        try
+        {
+          await TaskToWait;
+        }
+        finally
+        {
+          await Close();
+        }
       }
     }
 
