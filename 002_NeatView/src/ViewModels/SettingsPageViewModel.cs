@@ -79,6 +79,11 @@ namespace NeatView.ViewModels
 
             if (parent == null) return;
 
+            if (!Items.Contains(parent))
+            {
+                OnOpenSubPage(parent);
+            }
+
             if (!parent.IsExpanded)
             {
                 OnToggleExpandCollapse(parent);
@@ -139,10 +144,14 @@ namespace NeatView.ViewModels
             }
             else
             {
-                // Only direct children are removed, so a nested group that was left expanded keeps
-                // its own children in Items.
+                // A nested group that was left expanded is collapsed first, so its own children are
+                // removed from Items as well.
                 foreach (var subDlg in dlg.Items)
                 {
+                    if (subDlg is ParentSettingsDialogViewModel subGrp && subGrp.IsExpanded)
+                    {
+                        OnToggleExpandCollapse(subGrp);
+                    }
                     Items.Remove(subDlg);
                 }
             }
