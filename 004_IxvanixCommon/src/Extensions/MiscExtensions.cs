@@ -22,12 +22,15 @@ namespace Ixvanix.Common.Extensions
 		/// </summary>
 		private static SemaphoreSlim GetSemaphore(this IDictionary<string, SemaphoreSlim> collection, string key)
 		{
-			if (!collection.ContainsKey(key))
+			lock (collection)
 			{
-				collection[key] = new SemaphoreSlim(1);
-			}
+				if (!collection.ContainsKey(key))
+				{
+					collection[key] = new SemaphoreSlim(1);
+				}
 
-			return collection[key];
+				return collection[key];
+			}
 		}
 	}
 }
