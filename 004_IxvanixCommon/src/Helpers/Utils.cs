@@ -64,7 +64,7 @@ namespace Ixvanix.Common.Helpers
                 TypeNameHandling = TypeNameHandling.All
             };
             string json = JsonConvert.SerializeObject(obj, settings);
-            return JsonConvert.DeserializeObject(JObject.Parse(json).ToString(), obj.GetType()) as T;
+            return JsonConvert.DeserializeObject(JObject.Parse(json).ToString(), obj.GetType(), settings) as T;
         }
 
         public static List<T> ParseJsonArray<T>(string json)
