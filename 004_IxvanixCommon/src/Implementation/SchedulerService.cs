@@ -162,20 +162,22 @@ namespace Ixvanix.Common.Implementation
         }
 
         /// <summary>
-        /// Runs the job once, right away, under the same keys as a recurring job.
+        /// Runs the job once, right away, in its own group so it never clashes with a recurring job.
         /// </summary>
         public async Task RunJob(Type type, BaseScheduledJobParameters parameters)
         {
             if (string.IsNullOrEmpty(parameters.JobId))
                 throw new Exception("Job Id cannot be null");
 
+            var oneTimeGroup = "OneTimeJobGroup-" + Guid.NewGuid().ToString("N");
+
             var job = JobBuilder.Create(type)
-                .WithIdentity(parameters.JobId, "DefaultJobGroup")
+                .WithIdentity(parameters.JobId, oneTimeGroup)
                 .FillParameters(parameters)
                 .Build();
 
             var trigger = TriggerBuilder.Create()
-                .WithIdentity(parameters.JobId, "DefaultTriggerGroup")
+                .WithIdentity(parameters.JobId, oneTimeGroup)
                 .WithPriority(parameters.Priority)
                 .StartNow()
                 .Build();
