@@ -79,10 +79,13 @@ namespace Ixvanix.Common.Implementation
         {
             try
             {
-                // Only the stored collection is dropped and reopened; objects already cached in
-                // memory keep their values.
+                // The stored collection is dropped and reopened, and the in-memory cache is
+                // cleared so fresh settings are loaded or created on next access.
                 _storageService.GetDatabase().DropCollection(SettingsCollectionName);
                 _settingsTable = _storageService.GetDatabase().GetCollection<SettingsBase>(SettingsCollectionName);
+                foreach (var cached in _settingsList)
+                    cached.PropertyChanged -= SettingsOnPropertyChanged;
+                _settingsList.Clear();
             }
             catch (Exception e)
             {
