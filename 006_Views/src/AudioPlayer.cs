@@ -83,6 +83,7 @@ internal sealed class AudioPlayer : IDisposable
                 SafeStopPlayback(pipeline.output, pipeline.reader);
                 ct.ThrowIfCancellationRequested();
             }
+            SafeStopPlayback(_output, _reader);
             _reader = pipeline.reader;
             _output = pipeline.output;
             _volume = pipeline.volume;
