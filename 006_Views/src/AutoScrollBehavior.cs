@@ -14,8 +14,10 @@ public sealed class AutoScrollBehavior : Behavior<GridListView> {
         base.OnAttached();
 
         // The template may not be applied yet when attached, so this polls every 50 ms until the
-        // scroll viewer appears; without a PART_ScrollViewer it never ends.
+        // scroll viewer appears; without a PART_ScrollViewer it runs until the behavior is detached.
         while (scrollViewer == null) {
+            if (AssociatedObject == null)
+                return;
             scrollViewer = AssociatedObject.Template.FindName("PART_ScrollViewer", AssociatedObject)
                 as ScrollViewer;
             if (scrollViewer == null)
