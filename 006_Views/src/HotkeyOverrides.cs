@@ -130,11 +130,11 @@ public static class HotkeyOverrides
             return null;
         }
 
-        // Keys are compared case-insensitively, and only against default bindings, not user
+        // Keys are compared case-insensitively, and against every effective binding, including user
         // overrides.
         return HotKeys.DefaultHotKeys.FirstOrDefault(other =>
             !string.Equals(other.Key, actionKey, StringComparison.OrdinalIgnoreCase)
-            && AppliesAllDefaults(other, chord));
+            && GetBindings(other.Key).Any(k => k.Equals(chord)));
     }
 
     /// <summary>True when <paramref name="chord"/> matches the action's default chords exactly (no defaults for a <c>null</c> chord).</summary>
