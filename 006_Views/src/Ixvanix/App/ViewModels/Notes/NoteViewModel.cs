@@ -95,7 +95,14 @@ namespace Ixvanix.App.ViewModels.Notes
             // The local flag flips first so the star updates at once. The service is then told to
             // toggle by Id rather than given the new value, so both sides must start in agreement.
             IsStarred = !IsStarred;
-            await _requestsService.ToggleStar(Id);
+            try
+            {
+                await _requestsService.ToggleStar(Id);
+            }
+            catch (Exception)
+            {
+                IsStarred = !IsStarred;
+            }
         });
 
         public NoteItem Model => _model;
