@@ -113,7 +113,7 @@ namespace Ixvanix.App.ViewModels.Notes
                 }
                 else
                 {
-                    fileToRead = new FileStream(physicalPath, FileMode.Open);
+                    fileToRead = new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 }
 
                 // FileInfo does not need the file to exist. Only the extension is read.
