@@ -1327,14 +1327,23 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
             return;
         }
 
-        await NoteEncryptionRequestsService.SetContent(SelectedNote.Id, content);
+        try
+        {
+            await NoteEncryptionRequestsService.SetContent(SelectedNote.Id, content);
 
-        IsNoteDirty = false;
-        RaisePropertyChanged(() => NoteUpdatedTime);
+            IsNoteDirty = false;
+            RaisePropertyChanged(() => NoteUpdatedTime);
 
-        // Other Notes dialogs showing this note mark it for reload. This dialog skips its own
-        // notification by DialogId.
-        await TriggerService.Push(new NoteContentUpdated { NoteId = SelectedNote.Id, SenderDialogId = DialogId });
+            // Other Notes dialogs showing this note mark it for reload. This dialog skips its own
+            // notification by DialogId.
+            await TriggerService.Push(new NoteContentUpdated { NoteId = SelectedNote.Id, SenderDialogId = DialogId });
+        }
+        catch (Exception ex)
+        {
+            Logger.LogError(ex, "Save note content");
+
+            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.ErrorV2(ex, module: nameof(SaveNoteContent)));
+        }
     }
 
     /// <summary>
@@ -1409,6 +1418,7 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
                 _session.Content = content;
             }
 
+            _session.Name = dialog.ResultName;
             _session.Category = dialog.ResultCategory;
             // The session payload, with the edited content and chosen category, is imported as a
             // new vault note.
