@@ -47,7 +47,7 @@ public sealed class ParsedKeyGesture : InputGesture, System.IEquatable<ParsedKey
         ["`"] = Key.Oem3,
         ["["] = Key.Oem4,
         ["]"] = Key.Oem6,
-        ["\\"] = Key.Oem102,
+        ["\\"] = Key.Oem5,
         ["'"] = Key.Oem7,
         [","] = Key.OemComma,
         ["."] = Key.OemPeriod,
@@ -292,7 +292,7 @@ public sealed class ParsedKeyGesture : InputGesture, System.IEquatable<ParsedKey
                 return "[";
             case Key.Oem6:
                 return "]";
-            case Key.Oem102:
+            case Key.Oem5:
                 return "\\";
             case Key.Oem7:
                 return "'";
