@@ -19,7 +19,7 @@ public sealed class PercentConverter : ValueConverterMarkupExtension<PercentConv
             var d = (decimal)e;
             return d.ToString("0.00") + "%";
         } catch {
-            return ((double)e).ToString("0.00") + "%";
+            return System.Convert.ToDouble(e).ToString("0.00") + "%";
         }
     }
 }
