@@ -25,6 +25,7 @@ internal sealed class SearchNotesViewModel : DialogViewModel<SearchNotesDialog>
     private LoadState _state;
     private string _lastSearchedQuery;
     private CancellationTokenSource _debounce;
+    private int _searchVersion;
     private readonly ObservableCollection<NoteSearchResult> _results = new ObservableCollection<NoteSearchResult>();
 
     public override string Title => Loc.Get("Dialogs.SearchNotes.Title");
@@ -46,6 +47,7 @@ internal sealed class SearchNotesViewModel : DialogViewModel<SearchNotesDialog>
             if (string.IsNullOrWhiteSpace(_query))
             {
                 _debounce?.Cancel();
+                _searchVersion++;
                 Results.Clear();
                 State = LoadState.Idle;
                 return;
@@ -141,6 +143,7 @@ internal sealed class SearchNotesViewModel : DialogViewModel<SearchNotesDialog>
         if (string.IsNullOrWhiteSpace(query))
             return;
 
+        var version = ++_searchVersion;
         LastSearchedQuery = query;
         State = LoadState.Loading;
         IsBusy = true;
@@ -150,6 +153,8 @@ internal sealed class SearchNotesViewModel : DialogViewModel<SearchNotesDialog>
         try
         {
             var matches = await NoteEncryptionRequestsService.SearchNotes(query);
+            if (version != _searchVersion)
+                return;
             foreach (var match in matches)
                 Results.Add(match);
 
@@ -158,6 +163,8 @@ internal sealed class SearchNotesViewModel : DialogViewModel<SearchNotesDialog>
         catch (Exception)
         {
             // On any failure partial results are dropped and the state reports an error.
+            if (version != _searchVersion)
+                return;
             Results.Clear();
             State = LoadState.Error;
         }
