@@ -49,6 +49,7 @@ public sealed class SqliteStorageService : IRelationalDbStorageService
                 SQLiteTransaction transaction = null;
                 if (useTransaction)
                     transaction = connection.BeginTransaction();
+                using (transaction)
                 using (SQLiteCommand command = connection.CreateCommand())
                 {
                     command.CommandText = sql;
@@ -94,6 +95,8 @@ public sealed class SqliteStorageService : IRelationalDbStorageService
                 {
                     if (command != null)
                         command.Dispose();
+                    if (transaction != null)
+                        transaction.Dispose();
                 }
             }
         }
