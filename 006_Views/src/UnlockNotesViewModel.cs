@@ -74,6 +74,10 @@ internal sealed class UnlockNotesViewModel : DialogViewModel<UnlockNotesDialog>
             PreventClose = false;
             CloseDialog(true);
         }
+        catch (Exception ex)
+        {
+            Messages.Add(UiMessage.AsError(ex.Message));
+        }
         finally
         {
             IsBusy = false;
