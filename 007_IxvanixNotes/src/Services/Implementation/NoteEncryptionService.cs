@@ -434,8 +434,8 @@ namespace Ixvanix.Notes.Services.Implementation
 
                     var currentSaltBytes = Convert.FromBase64String(settings.Salt);
 
-                    // The current password is not checked against the canary first; a wrong
-                    // password surfaces as a decrypt failure in the loop below.
+                    // The current password is checked against the canary before any note is
+                    // read, so a wrong password is rejected even when no note is encrypted.
                     var (currentChachaKey, currentHmacKey) = NoteCrypto.DeriveKeys(
                         currentPassword,
                         currentSaltBytes
@@ -450,6 +450,18 @@ namespace Ixvanix.Notes.Services.Implementation
 
                     try
                     {
+                        if (
+                            string.IsNullOrEmpty(settings.KeyCanary)
+                            || !NoteCrypto.VerifyDecryption(
+                                currentChachaKey,
+                                currentHmacKey,
+                                settings.KeyCanary
+                            )
+                        )
+                        {
+                            throw new Exception("Current password is incorrect");
+                        }
+
                         var allNotes = _storageService.GetNotes();
 
                         var decryptedNotes =
