@@ -72,6 +72,11 @@ namespace Common.Tests
             service.ResetSettings();
 
             Assert.Equal("en-US", NewService().GetSettings<SettingsCommon>().Language);
+            // The same service hands out fresh defaults after the reset, and stores their changes.
+            var fresh = service.GetSettings<SettingsCommon>();
+            Assert.Equal("en-US", fresh.Language);
+            fresh.Language = "de";
+            Assert.Equal("de", NewService().GetSettings<SettingsCommon>().Language);
         }
 
         public void Dispose()

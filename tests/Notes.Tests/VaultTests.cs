@@ -73,8 +73,10 @@ namespace Notes.Tests
         [Fact]
         public async Task ChangePassword_ReencryptsUnderTheNewPassword()
         {
-            var id = await NoteWithText();
             await _host.Vault.SetEncryptionPassword("pw", NewSalt(), "verifier");
+            // A wrong current password is refused even while no note is encrypted yet.
+            await Assert.ThrowsAnyAsync<Exception>(() => _host.Vault.ChangeEncryptionPassword("wrong", "pw2", NewSalt(), "verifier2"));
+            var id = await NoteWithText();
             var before = Assert.Single(await _host.Notes.GetAll()).Content;
 
             await _host.Vault.ChangeEncryptionPassword("pw", "pw2", NewSalt(), "verifier2");
