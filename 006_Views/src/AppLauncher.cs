@@ -9,12 +9,12 @@ public static class AppLauncher {
     /// </summary>
     public static LaunchVerb CurrentVerb;
 
-    public static void Launch(LaunchVerb e) {
-        CurrentVerb = e;
+    public static void Launch(LaunchVerb verb) {
+        CurrentVerb = verb;
         // Only BrowseVerb starts anything; any other verb only records CurrentVerb.
-        var launcher = e is BrowseVerb ? new AppLauncher2() : null;
+        var launcher = verb is BrowseVerb ? new AppLauncher2() : null;
         try {
-            launcher?.Launch(e);
+            launcher?.Launch(verb);
         } catch (OperationCanceledException) {
             Application.Current?.Shutdown();
         } catch (Exception ex) {

@@ -27,7 +27,7 @@ public sealed class AutoScrollBehavior : Behavior<GridListView> {
         scrollViewer.LayoutUpdated += OnLayoutUpdated;
     }
 
-    private void OnLayoutUpdated(object? e, EventArgs @as) {
+    private void OnLayoutUpdated(object? sender, EventArgs args) {
         // Scrolls to the bottom only when the content height changed by more than 1, so layout
         // passes that just scroll do not keep forcing it.
         if (Math.Abs(scrollViewer.ExtentHeight - lastExtentHeight) > 1) {

@@ -8,7 +8,7 @@ using System;
 internal sealed class BuildVersionAttribute : Attribute {
     public readonly int version;
 
-    public BuildVersionAttribute(int e) {
-        version = e;
+    public BuildVersionAttribute(int version) {
+        this.version = version;
     }
 }

@@ -22,10 +22,10 @@ internal sealed class CacheFileLoader : ICacheLoader {
     /// DataDir comes from configuration; the file name is fixed at construction from the product
     /// version.
     /// </summary>
-    public CacheFileLoader(ICacheService e, IConfiguration @as, ILogger<CacheFileLoader> by) {
-        cacheService = e;
-        dataDir = @as["DataDir"];
-        logger = by;
+    public CacheFileLoader(ICacheService cacheService, IConfiguration configuration, ILogger<CacheFileLoader> logger) {
+        this.cacheService = cacheService;
+        dataDir = configuration["DataDir"];
+        this.logger = logger;
         cacheFileName = GetCacheFileName();
     }
 

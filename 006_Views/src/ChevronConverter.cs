@@ -10,8 +10,8 @@ public sealed class ChevronConverter : ValueConverterMarkupExtension<ChevronConv
     /// <summary>
     /// Null or false picks ChevronRight; any other type than bool throws on the cast.
     /// </summary>
-    public override object Convert(object e, Type @as, object by, CultureInfo @do) {
-        if (e != null && (bool)e) {
+    public override object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
+        if (value != null && (bool)value) {
             return Application.Current.FindResource("ChevronDown");
         }
 

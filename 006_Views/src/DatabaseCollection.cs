@@ -7,13 +7,13 @@ internal sealed class DatabaseCollection<T> : IDatabaseCollection<T> {
     private readonly ILiteCollection<BsonDocument> documents;
     private readonly BsonMapper mapper;
 
-    public DatabaseCollection(ILiteCollection<T> e, ILiteCollection<BsonDocument> @as, BsonMapper by) {
-        collection = e;
-        documents = @as;
-        mapper = by;
+    public DatabaseCollection(ILiteCollection<T> collection, ILiteCollection<BsonDocument> documents, BsonMapper mapper) {
+        this.collection = collection;
+        this.documents = documents;
+        this.mapper = mapper;
     }
 
-    public void Delete(string e) => collection.Delete(e);
+    public void Delete(string id) => collection.Delete(id);
 
     /// <summary>
     /// Reads raw documents and maps each with the given mapper rather than the typed collection's
@@ -31,11 +31,11 @@ internal sealed class DatabaseCollection<T> : IDatabaseCollection<T> {
     /// <summary>
     /// Returns default when no document has that id.
     /// </summary>
-    public T? FindById(string e) => collection.FindById(e);
+    public T? FindById(string id) => collection.FindById(id);
 
-    public void Insert(IEnumerable<T> e) => collection.Insert(e);
-    public void Upsert(IEnumerable<T> e) => collection.Upsert(e);
-    public void Insert(T e) => collection.Insert(e);
-    public void Update(T e) => collection.Update(e);
-    public void Upsert(T e) => collection.Upsert(e);
+    public void Insert(IEnumerable<T> items) => collection.Insert(items);
+    public void Upsert(IEnumerable<T> items) => collection.Upsert(items);
+    public void Insert(T item) => collection.Insert(item);
+    public void Update(T item) => collection.Update(item);
+    public void Upsert(T item) => collection.Upsert(item);
 }

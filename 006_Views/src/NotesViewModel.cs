@@ -16,10 +16,10 @@ internal sealed class NoteInfoDialog : DialogViewModel<Views.NoteInfoDialogView>
     /// Copies the three values once, so the dialog keeps showing what the note held when it was
     /// opened even if the note changes afterwards.
     /// </summary>
-    public NoteInfoDialog(NoteViewModel e) {
-        created = e.Created;
-        updated = e.Updated;
-        name = e.Name;
+    public NoteInfoDialog(NoteViewModel note) {
+        created = note.Created;
+        updated = note.Updated;
+        name = note.Name;
     }
 
     public override string Title => Loc.Get("Dialogs.NoteInfo.Title");
@@ -40,8 +40,8 @@ internal sealed class NoteInfoDialog : DialogViewModel<Views.NoteInfoDialogView>
 internal sealed class LocalizationProvider : NeatView.Misc.ILocalizationProvider, System.ComponentModel.INotifyPropertyChanged {
     private readonly Ixvanix.Common.Localization.ILocalizationService localizationService;
 
-    public LocalizationProvider(Ixvanix.Common.Localization.ILocalizationService e) {
-        localizationService = e;
+    public LocalizationProvider(Ixvanix.Common.Localization.ILocalizationService localizationService) {
+        this.localizationService = localizationService;
         // The handler stays attached for the lifetime of the service, so this provider is kept
         // alive as long as the service is.
         localizationService.PropertyChanged += OnLocalizationChanged;
@@ -49,12 +49,12 @@ internal sealed class LocalizationProvider : NeatView.Misc.ILocalizationProvider
 
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
-    public string this[string e] => localizationService[e];
+    public string this[string key] => localizationService[key];
 
-    private void OnLocalizationChanged(object? e, System.ComponentModel.PropertyChangedEventArgs @as) {
+    private void OnLocalizationChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args) {
         // Forwards the service's own event args, so bindings through the indexer refresh when the
         // language changes.
-        PropertyChanged?.Invoke(this, @as);
+        PropertyChanged?.Invoke(this, args);
     }
 }
 

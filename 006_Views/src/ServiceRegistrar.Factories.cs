@@ -9,7 +9,7 @@ public sealed partial class ServiceRegistrar {
     /// <summary>
     /// Serilog to a file a day in the logs folder, with the exception data of each logged error.
     /// </summary>
-    private static ILoggerFactory CreateLoggerFactory(IComponentContext e) {
+    private static ILoggerFactory CreateLoggerFactory(IComponentContext context) {
         var logger = new LoggerConfiguration()
             .MinimumLevel.Debug()
             .Enrich.With(new ExceptionDataEnricher())

@@ -8,24 +8,24 @@ using Ixvanix.App.Services;
 using Ixvanix.Requests;
 
 public sealed partial class ServiceRegistrar : IServicesRegistration {
-    public void Register(ContainerBuilder e) {
-        e.Register<ILoggerFactory>(CreateLoggerFactory).As<ILoggerFactory>().SingleInstance();
-        e.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
-        e.RegisterInstance(CreateConfigurationBuilder().Build()).As<IConfiguration>();
-        e.RegisterType<AppUpdater>().As<IUpdateService>().SingleInstance();
-        e.RegisterType<CacheService>().As<ICacheService>().SingleInstance();
-        e.RegisterType<CacheFileLoader>().As<ICacheLoader>().SingleInstance();
+    public void Register(ContainerBuilder builder) {
+        builder.Register<ILoggerFactory>(CreateLoggerFactory).As<ILoggerFactory>().SingleInstance();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+        builder.RegisterInstance(CreateConfigurationBuilder().Build()).As<IConfiguration>();
+        builder.RegisterType<AppUpdater>().As<IUpdateService>().SingleInstance();
+        builder.RegisterType<CacheService>().As<ICacheService>().SingleInstance();
+        builder.RegisterType<CacheFileLoader>().As<ICacheLoader>().SingleInstance();
         // No lifetime given, so each resolution makes a new instance; the same holds for
         // IssueReporter.
-        e.RegisterType<NotificationSender>().As<IItemProcessor>();
-        e.RegisterInstance(AppInfoService.Create()).As<IAppInfoService>();
+        builder.RegisterType<NotificationSender>().As<IItemProcessor>();
+        builder.RegisterInstance(AppInfoService.Create()).As<IAppInfoService>();
         // Registered by name only, so the plain IStorageService resolves to the cached wrapper
         // below.
-        e.RegisterType<StorageService>().Named<IStorageService>("liteDbStorage").SingleInstance();
-        e.RegisterType<CachedStorageService>().As<IStorageService>().SingleInstance()
+        builder.RegisterType<StorageService>().Named<IStorageService>("liteDbStorage").SingleInstance();
+        builder.RegisterType<CachedStorageService>().As<IStorageService>().SingleInstance()
             .WithParameter("storageKey", "liteDbStorage");
-        e.RegisterType<SqliteStorageService>().As<IRelationalDbStorageService>().SingleInstance();
-        e.RegisterType<IssueReporter>().As<IMessageSender>();
-        e.RegisterModule<RequestsServiceModule>();
+        builder.RegisterType<SqliteStorageService>().As<IRelationalDbStorageService>().SingleInstance();
+        builder.RegisterType<IssueReporter>().As<IMessageSender>();
+        builder.RegisterModule<RequestsServiceModule>();
     }
 }

@@ -8,5 +8,5 @@ internal sealed class SettingsChangedTrigger : INotification {
     private Type modelType;
 
     public Type GetTabType() => modelType;
-    public void SetModelType(Type e) { modelType = e; }
+    public void SetModelType(Type type) { modelType = type; }
 }

@@ -16,5 +16,5 @@ internal sealed class StringResources {
 
     internal static CultureInfo? GetCulture() => culture;
 
-    internal static void SetCulture(CultureInfo? e) => culture = e;
+    internal static void SetCulture(CultureInfo? value) => culture = value;
 }

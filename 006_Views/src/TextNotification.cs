@@ -7,5 +7,5 @@ internal sealed class TextNotification : INotification {
     private string text;
 
     public string GetText() => text;
-    public void SetText(string e) { text = e; }
+    public void SetText(string value) { text = value; }
 }

@@ -9,5 +9,5 @@ internal sealed class TypeNotification : INotification {
 
     public TypeNotification() { }
     public Type GetTargetType() => targetType;
-    public void SetTargetType(Type e) { targetType = e; }
+    public void SetTargetType(Type type) { targetType = type; }
 }

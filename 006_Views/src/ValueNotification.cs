@@ -8,5 +8,5 @@ internal sealed class ValueNotification : INotification {
 
     public ValueNotification() { }
     public int GetValue() => value;
-    public void SetValue(int e) { value = e; }
+    public void SetValue(int value) { this.value = value; }
 }
