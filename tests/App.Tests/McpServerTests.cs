@@ -52,9 +52,9 @@ public sealed class McpServerTests : IDisposable
         builder.RegisterType<StorageService>().Named<IStorageService>("liteDbStorage").SingleInstance();
         builder.RegisterType<CachedStorageService>().As<IStorageService>().SingleInstance().WithParameter("storageKey", "liteDbStorage");
         builder.RegisterModule<RequestsServiceModule>();
-        // The notes module from where Belrator's build lays it out (tests/App.Tests/bin/<config>/net48 -> 006_Views/bin/<config>/net48).
+        // The notes module from where Belrator's build lays it out (tests/App.Tests/bin/<config>/net48 -> Belrator/bin/<config>/net48).
         var baseDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
-        var notes = Assembly.LoadFrom(Path.Combine(baseDir.Parent.Parent.Parent.Parent.Parent.FullName, "006_Views", "bin", baseDir.Parent.Name,
+        var notes = Assembly.LoadFrom(Path.Combine(baseDir.Parent.Parent.Parent.Parent.Parent.FullName, "Belrator", "bin", baseDir.Parent.Name,
             baseDir.Name, "Modules", "Services", "Ixvanix.Notes", "Ixvanix.Notes.dll"));
         ((IServicesRegistration)Activator.CreateInstance(notes.GetType("Ixvanix.Notes.ContainerRegistration"))).Register(builder);
         foreach (var assembly in new[] { typeof(ISettingService).Assembly, typeof(RequestsServiceModule).Assembly, notes })

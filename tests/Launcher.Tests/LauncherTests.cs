@@ -90,7 +90,7 @@ public class LauncherTests : IDisposable
     {
         // An installed layout: the launcher beside app-1.0.0/ holding Belrator's build output.
         var built = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        var output = Path.Combine(built.Parent.Parent.Parent.Parent.Parent.FullName, "006_Views", "bin", built.Parent.Name, built.Name);
+        var output = Path.Combine(built.Parent.Parent.Parent.Parent.Parent.FullName, "Belrator", "bin", built.Parent.Name, built.Name);
         var app = Path.Combine(_root, "app-1.0.0");
         foreach (var dir in Directory.GetDirectories(output, "*", SearchOption.AllDirectories))
             Directory.CreateDirectory(dir.Replace(output, app));
