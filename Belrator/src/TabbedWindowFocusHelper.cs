@@ -22,8 +22,8 @@ public static class TabbedWindowFocusHelper {
     public static void HookFocusHandlers(NeatView.Views.TabbedWindow aWindow) {
         // GotKeyboardFocus and Activated can fire many times. The sFocusPending guard in
         // ScheduleFocus collapses those repeats into one running series.
-        aWindow.GotKeyboardFocus += (lSerX, lSerE) => ScheduleFocus(aWindow, 0);
-        aWindow.Activated += (lSerX, lSerE) => ScheduleFocus(aWindow, 0);
+        aWindow.GotKeyboardFocus += (lSender, lArgs) => ScheduleFocus(aWindow, 0);
+        aWindow.Activated += (lSender, lArgs) => ScheduleFocus(aWindow, 0);
         // Loaded has already fired for a window that is loaded, so the first attempt is scheduled
         // right away instead of waiting for an event that will not come.
         if (aWindow.IsLoaded) {
@@ -31,7 +31,7 @@ public static class TabbedWindowFocusHelper {
             return;
         }
 
-        aWindow.Loaded += (lSerX, lSerE) => ScheduleFocus(aWindow, 0);
+        aWindow.Loaded += (lSender, lArgs) => ScheduleFocus(aWindow, 0);
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ public static class TabbedWindowFocusHelper {
         var lTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, aWindow.Dispatcher) {
             Interval = TimeSpan.FromMilliseconds(300)
         };
-        lTimer.Tick += (lSerX, lSerE) => {
+        lTimer.Tick += (lSender, lArgs) => {
                           if (TryFocus(aWindow) || aAttempt >= 30) {
                               // Clearing the guard only here keeps every other ScheduleFocus call
                               // ignored while this series is still ticking. If the timer were
