@@ -88,6 +88,10 @@ internal sealed class PasswordPromptViewModel : DialogViewModel<Views.PasswordPr
             PreventClose = false;
             CloseDialog(true);
         }
+        catch (Exception ex)
+        {
+            _messages.Add(UiMessage.AsError(ex.Message));
+        }
         finally
         {
             IsBusy = false;
