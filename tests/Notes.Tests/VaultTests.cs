@@ -91,8 +91,10 @@ namespace Notes.Tests
         [Fact]
         public async Task RemoveEncryption_NeedsTheRightPasswordAndStoresNotesPlain()
         {
-            var id = await NoteWithText();
             await _host.Vault.SetEncryptionPassword("pw", NewSalt(), "verifier");
+            // A wrong password is refused even while no note is encrypted yet.
+            await Assert.ThrowsAnyAsync<CryptographicException>(() => _host.Vault.RemoveEncryption("wrong"));
+            var id = await NoteWithText();
 
             await Assert.ThrowsAnyAsync<CryptographicException>(() => _host.Vault.RemoveEncryption("wrong"));
             Assert.True(Assert.Single(await _host.Notes.GetAll()).IsEncrypted);

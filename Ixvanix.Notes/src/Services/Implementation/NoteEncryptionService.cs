@@ -565,6 +565,12 @@ namespace Ixvanix.Notes.Services.Implementation
                     // The keys are zeroed in finally whether or not decryption succeeds.
                     try
                     {
+                        // The canary refuses a wrong password even when no note is encrypted.
+                        if (!NoteCrypto.VerifyDecryption(chachaKey, hmacKey, settings.KeyCanary))
+                        {
+                            throw new System.Security.Cryptography.CryptographicException("Current password is incorrect");
+                        }
+
                         var allNotes = _storageService.GetNotes();
 
                         var decryptedNotes = new List<(NoteItem note, string content)>();
