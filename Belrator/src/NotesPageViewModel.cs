@@ -1342,7 +1342,9 @@ sealed class NotesPageViewModel : DialogViewModel<Views.NotesView>, NeatView.Con
         {
             Logger.LogError(ex, "Save note content");
 
-            await Dialog.dialogOverlay.ShowDialog(DialogsUtil.ErrorV2(ex, module: nameof(SaveNoteContent)));
+            // The editor page's save request arrives on the server's thread, so the dialog is shown
+            // through the view's dispatcher.
+            await Dialog.Dispatcher.InvokeAsync(() => Dialog.dialogOverlay.ShowDialog(DialogsUtil.ErrorV2(ex, module: nameof(SaveNoteContent))));
         }
     }
 
