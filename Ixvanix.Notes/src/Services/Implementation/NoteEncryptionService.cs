@@ -434,8 +434,6 @@ namespace Ixvanix.Notes.Services.Implementation
 
                     var currentSaltBytes = Convert.FromBase64String(settings.Salt);
 
-                    // The current password is checked against the canary before any note is
-                    // read, so a wrong password is rejected even when no note is encrypted.
                     var (currentChachaKey, currentHmacKey) = NoteCrypto.DeriveKeys(
                         currentPassword,
                         currentSaltBytes
@@ -450,17 +448,9 @@ namespace Ixvanix.Notes.Services.Implementation
 
                     try
                     {
-                        if (
-                            string.IsNullOrEmpty(settings.KeyCanary)
-                            || !NoteCrypto.VerifyDecryption(
-                                currentChachaKey,
-                                currentHmacKey,
-                                settings.KeyCanary
-                            )
-                        )
-                        {
-                            throw new Exception("Current password is incorrect");
-                        }
+                        // The current password is checked against the canary before any note is
+                        // read, so a wrong password is rejected even when no note is encrypted.
+                        EnsureKeysOpenCanary(currentChachaKey, currentHmacKey, settings);
 
                         var allNotes = _storageService.GetNotes();
 
@@ -566,10 +556,7 @@ namespace Ixvanix.Notes.Services.Implementation
                     try
                     {
                         // The canary refuses a wrong password even when no note is encrypted.
-                        if (!NoteCrypto.VerifyDecryption(chachaKey, hmacKey, settings.KeyCanary))
-                        {
-                            throw new System.Security.Cryptography.CryptographicException("Current password is incorrect");
-                        }
+                        EnsureKeysOpenCanary(chachaKey, hmacKey, settings);
 
                         var allNotes = _storageService.GetNotes();
 
@@ -628,6 +615,17 @@ namespace Ixvanix.Notes.Services.Implementation
             }
         }
 
+        /// <summary>
+        /// Throws when the keys derived from the current password do not open the stored canary,
+        /// so a wrong password is refused before any note is read. A missing canary never opens.
+        /// </summary>
+        private static void EnsureKeysOpenCanary(byte[] chachaKey, byte[] hmacKey, SettingsEncryption settings)
+        {
+            if (!NoteCrypto.VerifyDecryption(chachaKey, hmacKey, settings.KeyCanary))
+            {
+                throw new System.Security.Cryptography.CryptographicException("Current password is incorrect");
+            }
+        }
 
         /// <summary>
         /// Zeroes each held key before dropping the reference, so the array contents are cleared
