@@ -101,7 +101,7 @@ namespace NeatView.Controls
                 return str;
             }
 
-            if (!int.TryParse(str, out int intValue))
+            if (!int.TryParse(str, out _))
             {
                 return picker.IntegerText;
             }

@@ -31,10 +31,6 @@ namespace NeatView.Controls
             {
                listView.MouseDoubleClick += OnMouseDoubleClick;
             }
-            else
-            {
-               listView.MouseDoubleClick -= OnMouseDoubleClick;
-            }
          }
       }
 
