@@ -274,9 +274,9 @@ namespace NeatView.Controls.TabsControl
                 {
                     if (Items.Count > 0)
                     {
-                        // The fallback is the neighbour remembered at the last selection, or the
-                        // first tab when none was remembered.
-                        if (_lastSelectedItem != null)
+                        // The fallback is the neighbour remembered at the last selection while it
+                        // is still a tab, or the first tab otherwise.
+                        if (_lastSelectedItem != null && Items.Contains(_lastSelectedItem))
                         {
                             SelectedItem = _lastSelectedItem;
                         }
