@@ -111,11 +111,14 @@ public sealed class SqliteStorageService : IRelationalDbStorageService
     {
         try
         {
-            // This runs outside the lock, and the command and reader stay open until the returned
-            // reader is disposed.
-            SQLiteCommand command = connection.CreateCommand();
-            command.CommandText = sql;
-            return new SqliteStorageReader(command.ExecuteReader());
+            // The query starts under the writes' lock on the shared connection; the command and
+            // reader stay open until the returned reader is disposed.
+            lock (syncRoot)
+            {
+                SQLiteCommand command = connection.CreateCommand();
+                command.CommandText = sql;
+                return new SqliteStorageReader(command.ExecuteReader());
+            }
         }
         catch (Exception exception)
         {
